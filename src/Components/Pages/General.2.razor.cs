@@ -1,0 +1,5 @@
+namespace torveDex.Components.Pages;
+
+public partial class General
+{
+}

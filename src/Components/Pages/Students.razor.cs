@@ -1,0 +1,96 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Radzen;
+using Radzen.Blazor;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+using torveDex.Data.Settings;
+using torveDex.Data.Settings.UserObject;
+using torveDex.Data.Settings.UserObject.ADGroup;
+using torveDex.Services;
+using torveDex.Services.ADUtilities;
+using Group = torveDex.Data.Settings.UserObject.ADGroup.Group;
+
+namespace torveDex.Components.Pages
+{
+    [Authorize]
+    [Route("/Students")]
+    public partial class Students : ComponentBase
+    {
+        [Inject]
+        NotificationService NotificationService { get; set; }
+
+        [Inject]
+        SessionService SessionService { get; set; }
+
+
+        /// <summary>
+        /// Zero selects the first tab when the page opens.
+        /// </summary>
+        private int selectedTabIndex = 0;
+
+        /// <summary>
+        /// Grid references are set by the markup once the component renders and are null before
+        /// then.
+        /// </summary>
+        RadzenDataGrid<OUEntry> ouentryGrid;
+        RadzenDataGrid<AttributeEntry> attributeGrid;
+        RadzenDataGrid<Group> groupGrid;
+        RadzenDataGrid<AccountException> exceptionGrid;
+
+        /// <summary>
+        /// Holds the rows currently selected in the OU grid. It stays null until a selection is
+        /// made.
+        /// </summary>
+        IList<OUEntry> selectedOU;
+        IList<AttributeEntry> selectedAttribute;
+        IList<Group> selectedGroup;
+        IList<AccountException> selectedException;
+
+        /// <summary>
+        /// The student lists start empty rather than null, so the grids can render before the loads
+        /// in OnInitializedAsync finish.
+        /// </summary>
+        IEnumerable<OUEntry> studentOUs = [];
+        IEnumerable<AttributeEntry> studentAttributes = [];
+        IEnumerable<Group> studentGroups = [];
+        IEnumerable<AccountException> studentExceptions = [];
+
+        IEnumerable<DirectoryObject> ouList;
+        IEnumerable<AttributeObject> adAttributes;
+
+        // OU Entry to Update.
+        OUEntry ouentryToUpdate;
+        OUEntry ouentryToInsert;
+        AttributeEntry attributeentryToUpdate;
+        AttributeEntry attributeentryToInsert;
+        Group groupentryToUpdate;
+        Group groupentryToInsert;
+        AccountException exceptionToUpdate;
+        AccountException exceptionToInsert;
+        string ouentryType;
+        string ouentryDn;
+        string attributeAttribute;
+        string attributeValue;
+        string exceptionException;
+
+        GroupType groupType;
+        string groupDn;
+
+
+        DirectoryObject _groupdirectoryobject;
+        IEnumerable<DirectoryObject> _groupdirectoryobjects;
+
+        /// <summary>
+        /// The four loads run one after another, each awaited before the next starts, so the
+        /// settings grids fill in the same order every time the page opens.
+        /// </summary>
+        protected override async Task OnInitializedAsync()
+        {
+            studentOUs = await SessionService.GetStudentOUs();
+            studentAttributes = await SessionService.GetStudentAttributes();
+            studentGroups = await SessionService.GetStudentGroups();
+            studentExceptions = await SessionService.GetStudentExceptions();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace torveDex.Data
+{
+    /// <summary>
+    /// Holds a licence key string.
+    /// </summary>
+    public class LicenceKey
+    {
+        public string Key { get; set; }
+    }
+}
