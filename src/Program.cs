@@ -18,11 +18,11 @@ internal class Program
         string installPath = AppDomain.CurrentDomain.BaseDirectory;
 
         // Ensure the installPath ends with a directory separator character
-        if (!installPath.EndsWith("\\"))
+        if (!installPath.EndsWith(Path.DirectorySeparatorChar))
         {
             // Later paths are built by plain string concatenation, so the trailing separator has
             // to be present. Without it, "C:\app" would become "C:\appsettings.json".
-            installPath += "\\";
+            installPath += Path.DirectorySeparatorChar;
         }
 
         // Load the base settings and notifications from JSON files
@@ -33,13 +33,14 @@ internal class Program
             // instead of surfacing as a startup exception.
             if (File.Exists(installPath + @"settings.json") && File.Exists(installPath + @"notifications.json"))
             {
-                builder.Configuration.AddJsonFile("settings.json", optional: false, reloadOnChange: true);
-                builder.Configuration.AddJsonFile("notifications.json", optional: false, reloadOnChange: true);
+                builder.Configuration.AddJsonFile(installPath + "settings.json", optional: false, reloadOnChange: true);
+                builder.Configuration.AddJsonFile(installPath + "notifications.json", optional: false, reloadOnChange: true);
             }
             else
             {
                 // Set the log directory and file path
-                string logFilePath = installPath + @"Logs\" + DateTime.Now.ToString("d-M-yyyy") + ".log";
+                Directory.CreateDirectory(installPath + "Logs");
+                string logFilePath = Path.Combine(installPath, "Logs", DateTime.Now.ToString("d-M-yyyy") + ".log");
                 // Create a StreamWriter with the specified log file path
                 using (StreamWriter logFile = new StreamWriter(logFilePath, append: true))
                 {
@@ -67,12 +68,10 @@ internal class Program
             .AddInteractiveServerComponents();
         // Configuration relating to the solvoRia settings file
         builder.Services.Configure<Settings>(builder.Configuration.GetSection("Config"));
-        // This binds a second section onto the same Settings options type. Both "Config" and
-        // "Notifications" configure the same instance, and where keys overlap the later section's
-        // values win.
-        builder.Services.Configure<Settings>(builder.Configuration.GetSection("Notifications"));
+        // Notices shown in the console, from notifications.json
+        builder.Services.Configure<Notifications>(builder.Configuration.GetSection("Notifications"));
         builder.Services.AddSingleton<ISettingsService, SettingsService>();
-        builder.Services.AddSingleton<INotificationService, NotificationService>();
+        builder.Services.AddSingleton<INotificationService, torveDex.Services.NotificationService>();
         builder.Services.AddSingleton<ISyncLoggingService, SyncLoggingService>();
         builder.Services.AddSingleton<ISyncJobMonitor, SyncJobMonitor>();
         builder.Services.AddScoped<IHelixApiService, HelixApiService>();

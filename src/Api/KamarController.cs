@@ -44,11 +44,11 @@ public class KamarController : ControllerBase
         var serviceVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0.0";
 
         // Dump Kamar Data to file
-        // Find Data folder by using BaseDirectory and append trailing \ if not present
+        // Find Data folder by using BaseDirectory and append a trailing separator if not present
         var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-        if (!baseDirectory.EndsWith("\\"))
+        if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar))
         {
-            baseDirectory += "\\";
+            baseDirectory += Path.DirectorySeparatorChar;
         }
 
         var dataDirectory = Path.Combine(baseDirectory, "Data");
@@ -261,11 +261,11 @@ public class KamarController : ControllerBase
         {
             try
             {
-                // Find Data folder by using BaseDirectory and append trailing \ if not present
+                // Find Data folder by using BaseDirectory and append a trailing separator if not present
                 var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                if (!baseDirectory.EndsWith("\\"))
+                if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar))
                 {
-                    baseDirectory += "\\";
+                    baseDirectory += Path.DirectorySeparatorChar;
                 }
 
                 var uploadsFolder = Path.Combine(baseDirectory, "Data");
@@ -285,7 +285,7 @@ public class KamarController : ControllerBase
             }
         }
 
-        if (_settings.CurrentValue.Service == null || _settings.CurrentValue.Service.SMS != Settings.ServiceObject.SMSOption.Kamar)
+        if (_settings.CurrentValue.Service == null || _settings.CurrentValue.Service.SMS != Settings.SMS.KAMAR)
         {
             _logging.Log(Level.Info, "solvoRia is not currently configured for processing data from Kamar.");
             return BadRequest("{\"SMSDirectoryData\": {\"error\": 400,\"result\": \"Not Configured for Kamar\",\"service\": \"" + serviceName + "\",\"version\": \"" + serviceVersion + "\",\"status\": \"Error\"}}");

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Text.Json.Serialization;
 
 using torveDex.Services;
-using torveDex.Services.Utilities;
+using static torveDex.Services.Utilities;
 
 #nullable disable
                 

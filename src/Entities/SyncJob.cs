@@ -1,5 +1,3 @@
-using QUANORO.Entities;
-
 namespace torveDex.Entities
 {
     /// <summary>

@@ -10,13 +10,13 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
 using Microsoft.Win32.SafeHandles;
 using torveDex.Data;
-using torveDex.Data.Settings;
-using torveDex.Data.SyncData;
+using static torveDex.Data.Settings;
+using static torveDex.Data.SyncData;
 using torveDex.Entities;
 using ADGroup = torveDex.Data.Settings.UserObject.ADGroup;
 using Group = torveDex.Data.SyncData.Group;
-using Level = torveDex.Data.Level;
-using Settings = torveDex.Data.Settings.Settings;
+using Level = torveDex.Services.Level;
+using Settings = torveDex.Data.Settings;
 
 namespace torveDex.Services;
 
@@ -1129,7 +1129,7 @@ public class ADUtilities
             }
 
             //Account Disabled Check
-            if (Data.Settings.Settings.SMS.KAMAR == _settings.CurrentValue.Service.SMS)
+            if (Data.Settings.SMS.KAMAR == _settings.CurrentValue.Service.SMS)
             {
                 // KAMAR only: the "accountdisabled" extended field equal to "1" means disabled.
                 // Any other value, or no field at all, means enabled. This can therefore re-enable
@@ -1166,7 +1166,7 @@ public class ADUtilities
             }
 
             //Password Check
-            if (Data.Settings.Settings.SMS.KAMAR == _settings.CurrentValue.Service.SMS)
+            if (Data.Settings.SMS.KAMAR == _settings.CurrentValue.Service.SMS)
             {
 
                 // The last synced password is kept encrypted in the user's info attribute. A
@@ -2002,12 +2002,12 @@ public class ADUtilities
                         string searchType = string.Empty;
                         switch (_settings.CurrentValue.Service.SMS)
                         {
-                            case Data.Settings.Settings.SMS.KAMAR:
+                            case Data.Settings.SMS.KAMAR:
                                 searchType = user.ExtendedFields.Where(x => x.Field.Equals("classification", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.Value;
                                 break;
-                            case Data.Settings.Settings.SMS.HELIX:
+                            case Data.Settings.SMS.HELIX:
                                 break;
-                            case Data.Settings.Settings.SMS.WONDE:
+                            case Data.Settings.SMS.WONDE:
                                 break;
                         }
                         _logging.Log(Level.Debug, string.Format("Staff OU Search Type: {0}", searchType), syncJob.LogFile);
@@ -3045,12 +3045,12 @@ public class ADUtilities
                     string searchType = string.Empty;
                     switch (_settings.CurrentValue.Service.SMS)
                     {
-                        case Data.Settings.Settings.SMS.KAMAR:
+                        case Data.Settings.SMS.KAMAR:
                             searchType = user.ExtendedFields.Where(x => x.Field.Equals("classification", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.Value;
                             break;
-                        case Data.Settings.Settings.SMS.HELIX:
+                        case Data.Settings.SMS.HELIX:
                             break;
-                        case Data.Settings.Settings.SMS.WONDE:
+                        case Data.Settings.SMS.WONDE:
                             break;
                     }
 

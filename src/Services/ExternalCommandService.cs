@@ -7,7 +7,7 @@ using Microsoft.Win32.SafeHandles;
 
 using torveDex.Data;
 using static torveDex.Data.Settings;
-using torveDex.Data.SyncData;
+using static torveDex.Data.SyncData;
 using torveDex.Entities;
 
 namespace torveDex.Services
@@ -54,7 +54,7 @@ namespace torveDex.Services
                     }
 
                     // Always execute
-                    if (command.SyncType == ExtCmdSyncType.Always)
+                    if (command.SyncType == ExtCmdSyncType.FullandPart)
                     {
                         if (user != null && command.WhichAccounts > 0)
                         {
@@ -71,7 +71,7 @@ namespace torveDex.Services
                                 RunCommand(command.Command, strParams, syncJob.LogFile);
                             }
                         }
-                        else if (user == null && command.WhichAccounts == ExtCmdWho.Nothing)
+                        else if (user == null && command.WhichAccounts == ExtCmdWho.NotApplicable)
                         {
                             RunCommand(command.Command, strParams, syncJob.LogFile);
                         }
@@ -94,7 +94,7 @@ namespace torveDex.Services
                                 RunCommand(command.Command, strParams, syncJob.LogFile);
                             }
                         }
-                        else if (user == null && command.WhichAccounts == ExtCmdWho.Nothing)
+                        else if (user == null && command.WhichAccounts == ExtCmdWho.NotApplicable)
                         {
                             RunCommand(command.Command, strParams, syncJob.LogFile);
                         }
@@ -117,7 +117,7 @@ namespace torveDex.Services
                                 RunCommand(command.Command, strParams, syncJob.LogFile);
                             }
                         }
-                        else if (user == null && command.WhichAccounts == ExtCmdWho.Nothing)
+                        else if (user == null && command.WhichAccounts == ExtCmdWho.NotApplicable)
                         {
                             RunCommand(command.Command, strParams, syncJob.LogFile);
                         }

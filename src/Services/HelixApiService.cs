@@ -3,7 +3,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 
 using torveDex.Data;
-using torveDex.Data.HelixData;
+using static torveDex.Data.HelixData;
+using Group = torveDex.Data.HelixData.Group;
 using static torveDex.Data.Settings;
 using torveDex.Entities;
 
@@ -630,7 +631,7 @@ public class HelixApiService : IHelixApiService, IDisposable
                 _logging.Log(Level.Debug, $"  -Is Boarder:         " + userToAdd.IsBoarder.ToString(), syncJob.LogFile);
 
                 // Check username formatting
-                if (_settings.CurrentValue.Students.UsernameHandler == UserObject.UsernameHandling.HelixSDS)
+                if (_settings.CurrentValue.Students.UsernameHandler == UserObject.UsernameHandling.DataSource)
                 {
                     // Format based on Helix SDS username 
                     if (student.SDSUsername != null)
@@ -800,7 +801,7 @@ public class HelixApiService : IHelixApiService, IDisposable
                 _logging.Log(Level.Debug, $"  -DOB:                " + userToAdd.DateOfBirth?.ToString("dd/MM/yyyy"), syncJob.LogFile);
 
                 // Check username formatting
-                if (_settings.CurrentValue.Staff.UsernameHandler == UserObject.UsernameHandling.HelixSDS)
+                if (_settings.CurrentValue.Staff.UsernameHandler == UserObject.UsernameHandling.DataSource)
                 {
                     // Format based on Helix SDS username 
                     if (s.SDSUsername != null)

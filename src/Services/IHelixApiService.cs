@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 using Newtonsoft.Json;
 
-using torveDex.Data.HelixData;
+using static torveDex.Data.HelixData;
 using torveDex.Entities;
 
 namespace torveDex.Services;

@@ -1,4 +1,4 @@
-using torveDex.Data.Settings;
+using static torveDex.Data.Settings;
 
 namespace torveDex.Services;
 

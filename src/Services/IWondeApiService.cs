@@ -1,4 +1,4 @@
-using torveDex.Data.WondeData;
+using static torveDex.Data.WondeData;
 using torveDex.Entities;
 
 namespace torveDex.Services

@@ -1,4 +1,3 @@
-using PasswordGenerator;
 
 using Newtonsoft.Json;
 
@@ -12,7 +11,7 @@ using Microsoft.Extensions.Options;
 using torveDex.Data;
 using torveDex.Entities;
 using FileSystem = System.IO.File;
-using torveDex.Data.KamarData;
+using static torveDex.Data.KamarData;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
@@ -53,7 +52,7 @@ namespace torveDex.Services
 
         public async Task PreProcessKamarDataAsync(Rootobject? kamarData, SyncJob syncJob)
         {
-            _ = _syncJobMonitor.AddJob(syncJob.JobCode);
+            _syncJobMonitor.AddJob(syncJob.JobCode);
 
             var warningCount = 0;
 
@@ -65,14 +64,14 @@ namespace torveDex.Services
             if (!_licence.IsLicenced && !_licence.inGracePeriod)
             {
                 _logging.Log(Level.Warning, "*** SOLVORIA IS NOT LICENCED, CANNOT RUN SYNC. ***");
-                _ = _syncJobMonitor.RemoveJob(syncJob.JobCode);
+                _syncJobMonitor.RemoveJob(syncJob.JobCode);
                 return; //Not licenced
             }
 
             if (kamarData?.SMSDirectoryData?.Schools?[0].MoeCode != _licence.SchoolNumber)
             {
                 _logging.Log(Level.Warning, $"solvoRia is not licenced for {kamarData?.SMSDirectoryData?.Schools?[0].Name}");
-                _ = _syncJobMonitor.RemoveJob(syncJob.JobCode);
+                _syncJobMonitor.RemoveJob(syncJob.JobCode);
                 return;
             }
 
@@ -199,7 +198,7 @@ namespace torveDex.Services
             {
                 _logging.Log(Level.Info, $"Data check warning percentage exceeds processing threshold, Processing will now end.", syncJob.LogFile);
                 _logging.Log(Level.Info, $"Please review the logs for why processing has failed.", syncJob.LogFile);
-                _ = _syncJobMonitor.RemoveJob(syncJob.JobCode);
+                _syncJobMonitor.RemoveJob(syncJob.JobCode);
                 return;
             }
 
@@ -827,7 +826,7 @@ namespace torveDex.Services
             else
             {
                 _logging.Log(Level.Info, "No Student or Staff users to process.", syncJob.LogFile);
-                _ = _syncJobMonitor.RemoveJob(syncJob.JobCode);
+                _syncJobMonitor.RemoveJob(syncJob.JobCode);
             }
         }
 

@@ -32,7 +32,7 @@ namespace torveDex.Services
             try
             {
                 string configpath = System.AppDomain.CurrentDomain.BaseDirectory;
-                if (!configpath.EndsWith("\\")) configpath += "\\";
+                if (!configpath.EndsWith(Path.DirectorySeparatorChar)) configpath += Path.DirectorySeparatorChar;
                 configpath += notificationsfile;
 
                 // The anonymous wrapper gives the file a top-level "Notifications" section,

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 
 using torveDex.Data;
 using static torveDex.Data.Settings.UserObject.ADGroup;
+using GroupType = torveDex.Data.Settings.UserObject.ADGroup.GroupType;
 
 namespace torveDex.Services
 {
@@ -37,7 +38,7 @@ namespace torveDex.Services
             try
             {
                 string configpath = System.AppDomain.CurrentDomain.BaseDirectory;
-                if (!configpath.EndsWith("\\")) configpath += "\\";
+                if (!configpath.EndsWith(Path.DirectorySeparatorChar)) configpath += Path.DirectorySeparatorChar;
                 if (backup)
                 {
                     // Second-level timestamps keep backups distinct unless two are made within the
@@ -61,7 +62,7 @@ namespace torveDex.Services
                 // Update the last commited date - use this value to verify everything went well!
                 _settings.CurrentValue.LastCommit = DateTime.Now;
 
-                var settings = new { Settings = _settings.CurrentValue };
+                var settings = new { Config = _settings.CurrentValue };
 
                 using (FileStream fs = File.Create(configpath))
                 {
@@ -105,7 +106,7 @@ namespace torveDex.Services
                             {
                                 // Running this step twice on the same settings would shift the
                                 // types again; it relies on being called once per upgrade.
-                                if (group.Type >= GroupType.UpdateGroup)
+                                if (group.Type >= GroupType.Year0)
                                 {
                                     group.Type++;
                                 }
@@ -116,7 +117,7 @@ namespace torveDex.Services
                         {
                             foreach (var group in _settings.CurrentValue.Staff.ADGroups.Groups)
                             {
-                                if (group.Type >= GroupType.UpdateGroup)
+                                if (group.Type >= GroupType.Year0)
                                 {
                                     group.Type++;
                                 }

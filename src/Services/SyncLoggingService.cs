@@ -23,8 +23,8 @@ namespace torveDex.Services
         public string GetLogPath()
         {
             string Logpath = AppDomain.CurrentDomain.BaseDirectory;
-            if (!Logpath.EndsWith("\\")) Logpath += "\\";
-            Logpath += "Logs\\";
+            if (!Logpath.EndsWith(Path.DirectorySeparatorChar)) Logpath += Path.DirectorySeparatorChar;
+            Logpath += "Logs" + Path.DirectorySeparatorChar;
 
             Directory.CreateDirectory(Logpath);
             return Logpath;

@@ -56,7 +56,7 @@ namespace torveDex.Services
             // The Default and AUS locales both use the Asia-Pacific regional host; every other
             // locale uses the global host. The base address is set once here, so a locale change
             // in settings only takes effect when a new instance is created.
-            if (_settings.CurrentValue.Service.Wonde.Locale == Settings.Locale.Default || _settings.CurrentValue.Service.Wonde.Locale == Settings.Locale.AUS)
+            if (_settings.CurrentValue.Service.Wonde.Locale == Settings.Locale.NZ || _settings.CurrentValue.Service.Wonde.Locale == Settings.Locale.AUS)
             {
                 client.BaseAddress = new Uri("https://api-ap-southeast-2.wonde.com");
             }
@@ -1140,7 +1140,7 @@ namespace torveDex.Services
                     _logging.Log(Level.Debug, $"  -Is Boarder:         {newStudent.IsBoarder}", syncJob.LogFile);
 
                     // Username Handling
-                    if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.Username)
+                    if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.DataSource)
                     {
                         // In Username mode the Active Directory username is preferred over the
                         // plain username. If neither is present, Username keeps its default.
@@ -1326,7 +1326,7 @@ namespace torveDex.Services
                     // Staff usernames use the same three modes as students: Active Directory
                     // username first, the local part of the email, or a format. In Formatted mode
                     // the staff format is used.
-                    if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.Username)
+                    if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.DataSource)
                     {
                         if (stf.Identifiers?.Data?.ActiveDirectoryUsername is not null)
                         {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 using Radzen;
 using Radzen.Blazor;
 using torveDex.Data;
-using torveDex.Data.Notifications;
+using static torveDex.Data.Notifications;
 using torveDex.Services;
 
 namespace torveDex.Components.Dialog;

@@ -10,7 +10,7 @@ using Radzen.Blazor;
 using torveDex.Components.Dialog;
 using torveDex.Data;
 using torveDex.Services;
-using torveDex.Data.Notifications;
+using static torveDex.Data.Notifications;
 
 namespace torveDex.Components.Layout;
 
@@ -23,7 +23,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private Utilities _utilities { get; set; }
     [Inject] private DialogService DialogService { get; set; }
     [Inject] private NavigationManager NavigationManager { get; set; }
-    [Inject] private NotificationService NotificationService { get; set; }
+    [Inject] private Radzen.NotificationService NotificationService { get; set; }
     [Inject] ISyncJobMonitor _syncjobmonitor { get; set; }
     [Inject] INotificationService _notificationService { get; set; }
     [Inject] private ISettingsService _settingsservice { get; set; }
@@ -389,9 +389,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
             // Define the full path to the file
             string filePath = AppDomain.CurrentDomain.BaseDirectory;
             // Makes sure a separator sits between the base directory and the file name.
-            if (!filePath.EndsWith("\\"))
+            if (!filePath.EndsWith(Path.DirectorySeparatorChar))
             {
-                filePath += "\\";
+                filePath += Path.DirectorySeparatorChar;
             }
             filePath += "settings.json";
 

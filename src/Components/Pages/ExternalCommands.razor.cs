@@ -13,7 +13,7 @@ namespace torveDex.Components.Pages;
 
 public partial class ExternalCommands : ComponentBase
 {
-    [Inject] private NotificationService NotificationService { get; set; }
+    [Inject] private Radzen.NotificationService NotificationService { get; set; }
     [Inject] private DialogService DialogService { get; set; }
     [Inject] private ADUtilities _adutilities { get; set; }
     [Inject] private ISettingsService _settingsservice { get; set; }

@@ -20,7 +20,7 @@ public partial class General : Microsoft.AspNetCore.Components.ComponentBase
     private DialogService DialogService { get; set; }
 
     [Microsoft.AspNetCore.Components.Inject]
-    private NotificationService NotificationService { get; set; }
+    private Radzen.NotificationService NotificationService { get; set; }
 
     [Microsoft.AspNetCore.Components.Inject]
     private EmailService _emailservice { get; set; }
@@ -52,7 +52,6 @@ public partial class General : Microsoft.AspNetCore.Components.ComponentBase
     DateTime? testValue = DateTime.Now;
     DateTime? syncTime = DateTime.Now;
 
-    private bool hideKamar;
     private bool hideHelix = true;
     private bool hideWonde = true;
 
@@ -71,13 +70,6 @@ public partial class General : Microsoft.AspNetCore.Components.ComponentBase
     string smtpPass = string.Empty;
 
     IEnumerable<SMS> studentmgtsys = Enum.GetValues(typeof(SMS)).Cast<SMS>();
-
-    SMS? selectedSMS;
-
-    bool showADCheckSpinner = false;
-    bool showEmailSpinner = false;
-
-    bool googleAuthFileExists = false;
 
     protected override async Task OnInitializedAsync()
     {

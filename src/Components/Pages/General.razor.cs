@@ -6,16 +6,12 @@ using Radzen;
 
 using System.Text.Json;
 
-using torveDex.Classes;
-using torveDex.Data.Settings;
-using torveDex.Integrations;
+using static torveDex.Data.Settings;
 using torveDex.Services;
-using torveDex.Utilities;
 
 namespace torveDex.Components.Pages;
 
 [Authorize]
-[Route("/")]
 public partial class General : ComponentBase {
     private bool hideKamar = false;
     /// <summary>

@@ -21,7 +21,7 @@ namespace torveDex.Components.Pages
     public partial class Groups : ComponentBase
     {
         [Inject]
-        private NotificationService NotificationService { get; set; }
+        private Radzen.NotificationService NotificationService { get; set; }
         [Inject]
         private DialogService DialogService { get; set; }
         [Inject]

@@ -19,8 +19,8 @@ public partial class Logs : ComponentBase
     private IJSRuntime JS { get; set; } = default!;
 
     private string logContents = string.Empty;
-    private FileInfo? selectedLog;
-    private IEnumerable<FileInfo>? logFiles;
+    private System.IO.FileInfo? selectedLog;
+    private IEnumerable<System.IO.FileInfo>? logFiles;
 
     protected override async Task OnInitializedAsync()
     {

@@ -3,11 +3,12 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Radzen;
 using Radzen.Blazor;
-using torveDex.Data.Settings;
+using static torveDex.Data.Settings;
 using torveDex.Services;
-using torveDex.Data.Settings.UserObject.ADGroup;
-using torveDex.Services.ADUtilities;
-using torveDex.Data.Settings.UserObject;
+using static torveDex.Data.Settings.UserObject.ADGroup;
+using static torveDex.Services.ADUtilities;
+using static torveDex.Data.Settings.UserObject;
+using Group = torveDex.Data.Settings.UserObject.ADGroup.Group;
 
 namespace torveDex.Components.Pages
 {

@@ -2,12 +2,12 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Options;
 using Microsoft.JSInterop;
-using PasswordGenerator;
 using Radzen;
 using Radzen.Blazor;
 using torveDex.Data;
 using static torveDex.Data.Settings;
 using static torveDex.Data.Settings.UserObject.ADGroup;
+using GroupType = torveDex.Data.Settings.UserObject.ADGroup.GroupType;
 using torveDex.Services;
 using static torveDex.Services.ADUtilities;
 
@@ -15,7 +15,7 @@ namespace torveDex.Components.Pages
 {
     public partial class Students
     {
-        [Inject] private NotificationService NotificationService { get; set; }
+        [Inject] private Radzen.NotificationService NotificationService { get; set; }
         [Inject] private DialogService DialogService { get; set; }
         [Inject] private ADUtilities _adutilities { get; set; }
         [Inject] private ISettingsService _settingsservice { get; set; }

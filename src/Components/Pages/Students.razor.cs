@@ -4,11 +4,11 @@ using Radzen;
 using Radzen.Blazor;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using torveDex.Data.Settings;
-using torveDex.Data.Settings.UserObject;
-using torveDex.Data.Settings.UserObject.ADGroup;
+using static torveDex.Data.Settings;
+using static torveDex.Data.Settings.UserObject;
+using static torveDex.Data.Settings.UserObject.ADGroup;
 using torveDex.Services;
-using torveDex.Services.ADUtilities;
+using static torveDex.Services.ADUtilities;
 using Group = torveDex.Data.Settings.UserObject.ADGroup.Group;
 
 namespace torveDex.Components.Pages
@@ -17,13 +17,6 @@ namespace torveDex.Components.Pages
     [Route("/Students")]
     public partial class Students : ComponentBase
     {
-        [Inject]
-        NotificationService NotificationService { get; set; }
-
-        [Inject]
-        SessionService SessionService { get; set; }
-
-
         /// <summary>
         /// Zero selects the first tab when the page opens.
         /// </summary>
@@ -80,17 +73,5 @@ namespace torveDex.Components.Pages
 
         DirectoryObject _groupdirectoryobject;
         IEnumerable<DirectoryObject> _groupdirectoryobjects;
-
-        /// <summary>
-        /// The four loads run one after another, each awaited before the next starts, so the
-        /// settings grids fill in the same order every time the page opens.
-        /// </summary>
-        protected override async Task OnInitializedAsync()
-        {
-            studentOUs = await SessionService.GetStudentOUs();
-            studentAttributes = await SessionService.GetStudentAttributes();
-            studentGroups = await SessionService.GetStudentGroups();
-            studentExceptions = await SessionService.GetStudentExceptions();
-        }
     }
 }

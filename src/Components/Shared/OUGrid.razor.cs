@@ -8,8 +8,8 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Radzen;
 using Radzen.Blazor;
-using torveDex.Data.Settings;
-using torveDex.Services.ADUtilities;
+using static torveDex.Data.Settings;
+using static torveDex.Services.ADUtilities;
 
 namespace torveDex.Components.Shared
 {
