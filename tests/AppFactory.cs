@@ -14,17 +14,17 @@ internal class AppFactory : WebApplicationFactory<Program>
 
     public AppFactory(string settingsJson = null, string notificationsJson = null)
     {
-        File.WriteAllText(Path.Combine(BaseDir, "settings.json"), settingsJson ?? Shipped("settings.json"));
-        File.WriteAllText(Path.Combine(BaseDir, "notifications.json"), notificationsJson ?? Shipped("notifications.json"));
+        File.WriteAllText(Path.Combine(BaseDir, "settings.json"), settingsJson ?? Shipped("src/settings.json"));
+        File.WriteAllText(Path.Combine(BaseDir, "notifications.json"), notificationsJson ?? Shipped("src/notifications.json"));
         File.Delete(Path.Combine(BaseDir, "counts.json"));
     }
 
-    /// <summary>A file as it ships in src/.</summary>
+    /// <summary>A file as it ships in the repository, e.g. "src/settings.json".</summary>
     public static string Shipped(string name)
     {
         var dir = new DirectoryInfo(BaseDir);
-        while (!File.Exists(Path.Combine(dir.FullName, "src", name))) dir = dir.Parent;
-        return File.ReadAllText(Path.Combine(dir.FullName, "src", name));
+        while (!File.Exists(Path.Combine(dir.FullName, name))) dir = dir.Parent;
+        return File.ReadAllText(Path.Combine(dir.FullName, name));
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)

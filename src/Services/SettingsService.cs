@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 
 using System;
@@ -20,13 +21,15 @@ namespace torveDex.Services
     {
         private IOptionsMonitor<Settings> _settings;
         private ISyncLoggingService _logging;
+        private IConfiguration _configuration;
 
         private readonly string settingsfile = "settings.json";
 
-        public SettingsService(IOptionsMonitor<Settings> settings, ISyncLoggingService logging)
+        public SettingsService(IOptionsMonitor<Settings> settings, ISyncLoggingService logging, IConfiguration configuration)
         {
             _settings = settings;
             _logging = logging;
+            _configuration = configuration;
         }
 
         /// <summary>
@@ -72,6 +75,8 @@ namespace torveDex.Services
                     };
                     await JsonSerializer.SerializeAsync(fs, settings, options);
                 }
+                // Reload at once, so that no other file's reload rebinds the settings from the old file.
+                if (!backup) (_configuration as IConfigurationRoot)?.Reload();
             }
             catch (System.Exception ex)
             {
