@@ -454,6 +454,14 @@ public class KamarController : ControllerBase
                         if (kamarData.SMSDirectoryData.Students != null)
                             _logging.Log(Level.Debug, "Students:    " + kamarData.SMSDirectoryData.Students?.Count + " / " + kamarData.SMSDirectoryData.Students?.Data?.Length);
 
+                        // The General page's switches decide whether full and part syncs are processed.
+                        bool isFull = kamarData.SMSDirectoryData.Sync.ToLower() == "full";
+                        if (!(isFull ? _settings.CurrentValue.Service.Kamar.FullSync : _settings.CurrentValue.Service.Kamar.PartSync))
+                        {
+                            _logging.Log(Level.Warning, $"Processing of '{kamarData.SMSDirectoryData.Sync.ToUpper()}' sync data is switched off. The data has not been processed.");
+                            return Content(JsonConvert.SerializeObject(authErr), "application/json");
+                        }
+
                         //Create a SyncJob and pass to KamarService for processing
                         _logging.Log(Level.Info, "Creating Sync Job...");
                         var syncJob = _utilities.GenerateSyncJob(kamarData.SMSDirectoryData.Sync.ToUpper());
