@@ -12,8 +12,12 @@ internal class AppFactory : WebApplicationFactory<Program>
 {
     public static string BaseDir => AppContext.BaseDirectory;
 
-    public AppFactory(string settingsJson = null, string notificationsJson = null)
+    private readonly string _apiFolder;
+
+    /// <param name="apiFolder">When given, the program's HTTP clients reach the Wonde and Helix stand-in serving this folder.</param>
+    public AppFactory(string settingsJson = null, string notificationsJson = null, string apiFolder = null)
     {
+        _apiFolder = apiFolder;
         File.WriteAllText(Path.Combine(BaseDir, "settings.json"), settingsJson ?? Shipped("src/settings.json"));
         File.WriteAllText(Path.Combine(BaseDir, "notifications.json"), notificationsJson ?? Shipped("src/notifications.json"));
         File.Delete(Path.Combine(BaseDir, "counts.json"));
@@ -30,6 +34,10 @@ internal class AppFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Development");
+        if (_apiFolder != null)
+        {
+            builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() => new SchoolApis.SchoolApiHandler(_apiFolder))));
+        }
     }
 
     public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });

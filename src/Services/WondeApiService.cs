@@ -53,7 +53,7 @@ namespace torveDex.Services
             _syncJobMonitor = syncJobMonitor;
             client = httpClient;
 
-            // The Default and AUS locales both use the Asia-Pacific regional host; every other
+            // The NZ (default) and AUS locales both use the Asia-Pacific regional host; every other
             // locale uses the global host. The base address is set once here, so a locale change
             // in settings only takes effect when a new instance is created.
             if (_settings.CurrentValue.Service.Wonde.Locale == Settings.Locale.NZ || _settings.CurrentValue.Service.Wonde.Locale == Settings.Locale.AUS)
@@ -238,6 +238,8 @@ namespace torveDex.Services
                             }
 
                         }
+                        // A page without meta is the last page.
+                        morepages = false;
                         if (result?.Meta is not null)
                         {
                             // Paging continues for as long as Wonde reports more pages. When the
@@ -350,6 +352,8 @@ namespace torveDex.Services
                             }
 
                         }
+                        // A page without meta is the last page.
+                        morepages = false;
                         if (result?.Meta is not null)
                         {
                             morepages = result.Meta.pagination.More.Value;
@@ -456,6 +460,8 @@ namespace torveDex.Services
                             }
 
                         }
+                        // A page without meta is the last page.
+                        morepages = false;
                         if (result is not null)
                         {
                             if (result.Meta is not null)
@@ -564,6 +570,8 @@ namespace torveDex.Services
                             }
 
                         }
+                        // A page without meta is the last page.
+                        morepages = false;
                         if (result is not null)
                         {
                             if (result.Meta is not null)
@@ -670,6 +678,8 @@ namespace torveDex.Services
                             }
 
                         }
+                        // A page without meta is the last page.
+                        morepages = false;
                         if (result is not null)
                         {
                             if (result.Meta is not null)
