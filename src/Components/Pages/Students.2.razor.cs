@@ -190,15 +190,15 @@ namespace torveDex.Components.Pages
             ouentryDn = null;
         }
         /// <summary>
-        /// Rows typed "BaseOU" cannot be deleted. A row not yet in settings (an unsaved insert) is
+        /// Rows typed "Base" cannot be deleted. A row not yet in settings (an unsaved insert) is
         /// only cancelled. Reference equality decides Contains unless OUEntry overrides Equals.
         /// </summary>
         private async Task DeleteOURow(OUEntry ouentry)
         {
             ResetOU();
-            if (ouentry.Type == "BaseOU")
+            if (ouentry.Type == "Base")
             {
-                await DialogService.Alert("The BaseOU entry is required and should be set to the top level OU of your student OUs.", "BaseOU Required", new AlertOptions() { OkButtonText = "OK" });
+                await DialogService.Alert("The Base OU entry is required and should be set to the top level OU of your student OUs.", "Base OU Required", new AlertOptions() { OkButtonText = "OK" });
                 ouentryGrid.CancelEditRow(ouentry);
                 await ouentryGrid.Reload();
             }
