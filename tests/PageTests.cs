@@ -1,5 +1,7 @@
 using Bunit;
 using Radzen;
+using torveDex.Components.Dialog;
+using torveDex.Components.Layout;
 using torveDex.Components.Pages;
 using static torveDex.Data.Settings;
 
@@ -72,5 +74,119 @@ public class PageTests : IDisposable
         AddException(page, null);
         Assert.Equal(new[] { "Empty Account Exception" }, _alerts);
         Assert.Single(Settings.Staff.AccountExceptions);
+    }
+
+    private static void Click<T>(IRenderedComponent<T> component, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
+        component.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+
+    [Fact]
+    public void AddGroupDialog_offers_only_unconfigured_types_and_adds_the_chosen_one()
+    {
+        var dialog = _ctx.Render<AddGroupDialog>();
+        var offered = dialog.FindAll("li.rz-dropdown-item").Select(li => li.TextContent.Trim()).ToList();
+        Assert.DoesNotContain(offered, o => o.Contains("Year"));
+
+        dialog.FindAll("li.rz-dropdown-item").First().Click();
+        Click(dialog, "Add");
+
+        Assert.Equal(2, Settings.Groups.Count);
+        Assert.Equal(offered[0], Settings.Groups[1].FriendlyName);
+    }
+
+    [Fact]
+    public void AddCommandDialog_adds_a_named_command_only()
+    {
+        var dialog = _ctx.Render<AddCommandDialog>();
+        Click(dialog, "Add");
+        Assert.Empty(Settings.ExternalCommands.Commands);
+
+        dialog.Find("input[name=Name]").Change("Notify");
+        dialog.Find("input[name=Command]").Change("/bin/echo");
+        Click(dialog, "Add");
+
+        Assert.Equal("/bin/echo", Settings.ExternalCommands.Commands.Single().Command);
+    }
+
+    [Fact]
+    public void Logs_lists_the_log_files_newest_first_and_shows_the_chosen_one()
+    {
+        var logs = _app.Get<ISyncLoggingService>().GetLogPath();
+        foreach (var old in Directory.GetFiles(logs, "*.log")) File.Delete(old);
+        File.WriteAllText(Path.Combine(logs, "older.log"), "first sync");
+        File.SetCreationTime(Path.Combine(logs, "older.log"), DateTime.Now.AddDays(-1));
+        File.WriteAllText(Path.Combine(logs, "newer.log"), "second sync");
+
+        var page = _ctx.Render<Logs>();
+        var items = page.FindAll("li[role=option]");
+        Assert.Equal(new[] { "newer.log", "older.log" }, items.Select(i => i.TextContent.Trim()));
+
+        items[1].Click();
+        Assert.Equal("first sync", page.Find("textarea").GetAttribute("value"));
+    }
+
+    [Fact]
+    public void Sync_time_dialogs_keep_the_times_an_hour_apart_and_at_most_four_extra()
+    {
+        Settings.Service.SyncTime = new TimeOnly(6, 0);
+
+        Click(_ctx.Render<SyncTimesDialog>(), "Add Sync Time");
+        Assert.Equal(new[] { new TimeOnly(7, 0) }, Settings.Service.AdditionalSyncTimes);
+
+        Click(_ctx.Render<SetSyncTimeDialog>(), "Update Initial Sync Time");
+        Settings.Service.SyncTime = new TimeOnly(6, 30);
+        var initial = _ctx.Render<SetSyncTimeDialog>();
+        Click(initial, "Update Initial Sync Time");
+        Assert.Contains("at least 1 hour before the first additional sync time", initial.Markup);
+
+        Settings.Service.AdditionalSyncTimes.AddRange(new[] { new TimeOnly(8, 0), new TimeOnly(9, 0), new TimeOnly(10, 0) });
+        var extra = _ctx.Render<SyncTimesDialog>();
+        Click(extra, "Add Sync Time");
+        Assert.Contains("maximum of 4 additional sync times", extra.Markup);
+        Assert.Equal(4, Settings.Service.AdditionalSyncTimes.Count);
+    }
+
+    [Fact]
+    public void An_invalid_licence_key_is_refused()
+    {
+        var dialog = _ctx.Render<ApplyLicenceDialog>();
+        dialog.Find("textarea").Change("not-a-licence-key");
+        Click(dialog, "Apply");
+
+        var licence = _ctx.Services.GetRequiredService<AppLicence>();
+        Assert.False(licence.IsLicenced);
+        Assert.Equal("<Licence Error>", licence.SchoolName);
+    }
+
+    [Fact]
+    public void Export_Settings_downloads_settings_json()
+    {
+        var download = _ctx.JSInterop.SetupVoid("downloadFileFromStream", _ => true);
+        var layout = _ctx.Render<MainLayout>();
+
+        Click(layout, "Export Settings");
+
+        Assert.Equal("settings.json", download.Invocations.Single().Arguments[0]);
+    }
+}
+
+public class NoticeTests
+{
+    [Fact]
+    public void A_dismissed_notice_stays_dismissed_after_a_restart()
+    {
+        var notice = """{"Notifications": {"Messages": [{"Version": "3.1.1", "Message": "Audit Mode is on", "Detail": "Check the group types"}]}}""";
+        using (var app = new AppFactory(notificationsJson: notice))
+        {
+            using var ctx = new BunitContext();
+            ctx.Services.AddRadzenComponents();
+            ctx.Services.AddFallbackServiceProvider(app.Services.CreateScope().ServiceProvider);
+            var dialog = ctx.Render<NotificationsDialog>();
+            Assert.Contains("Audit Mode is on", dialog.Markup);
+            dialog.FindAll("button").Single(b => b.TextContent.Contains("Dismiss")).Click();
+        }
+
+        var saved = File.ReadAllText(Path.Combine(AppFactory.BaseDir, "notifications.json"));
+        using var restarted = new AppFactory(notificationsJson: saved);
+        Assert.Empty(restarted.Services.GetRequiredService<INotificationService>().GetNotifications());
     }
 }

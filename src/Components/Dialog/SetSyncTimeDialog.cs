@@ -16,7 +16,7 @@ namespace torveDex.Components.Dialog
     /// Service object returned by the settings monitor's CurrentValue.
     /// </summary>
     [Authorize]
-    public class SetSyncTimeDialog : ComponentBase
+    public class SetSyncTimeDialog : ComponentBase, IDisposable
     {
         [Inject]
         private DialogService dialogService { get; set; }

@@ -16,7 +16,7 @@ namespace torveDex.Components.Dialog
     /// least an hour after the previous run.
     /// </summary>
     [Authorize]
-    public class SyncTimesDialog : ComponentBase
+    public class SyncTimesDialog : ComponentBase, IDisposable
     {
         [Inject]
         private DialogService dialogService { get; set; }
