@@ -82,9 +82,10 @@ public class PageTests : IDisposable
     [Fact]
     public void AddGroupDialog_offers_only_unconfigured_types_and_adds_the_chosen_one()
     {
+        Settings.Groups[0].Type = "Class";
         var dialog = _ctx.Render<AddGroupDialog>();
         var offered = dialog.FindAll("li.rz-dropdown-item").Select(li => li.TextContent.Trim()).ToList();
-        Assert.DoesNotContain(offered, o => o.Contains("Year"));
+        Assert.Equal(new[] { "Tutor Groups", "Department Groups", "Student Groups", "House Groups", "Whanau Groups" }, offered);
 
         dialog.FindAll("li.rz-dropdown-item").First().Click();
         Click(dialog, "Add");

@@ -101,11 +101,11 @@ namespace torveDex.Services
                         UpdateSettingsAsync(true).Wait();
 
                         //Checking students and staff ADGroup types are greater then 1, e.g. set by someone
-                        //If so incrementing group types, as we have intervened a new type of group type CreateAndUpdate
+                        //If so incrementing group types, as we have intervened a new type of group type Year0
                         //This is introduced in 3.0.9
                         if (_settings.CurrentValue.Students.ADGroups.Groups != null && _settings.CurrentValue.Students.ADGroups.Groups.Count > 0)
                         {
-                            // Stored group types are numbers, so each type from UpdateGroup upward
+                            // Stored group types are numbers, so each type from Year0 upward
                             // moves up by one to make room for the new type.
                             foreach (var group in _settings.CurrentValue.Students.ADGroups.Groups)
                             {
