@@ -91,6 +91,31 @@ public class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task Account_exceptions_and_exception_groups_are_left_alone()
+    {
+        var settings = SyncSettings();
+        settings.Students.AccountExceptions = new() { new() { Exception = "bjones" } };
+        settings.Students.ADGroups.Groups.Add(new() { Type = UserObject.ADGroup.GroupType.ExceptionWildCard, Dn = "Staff*" });
+        var processor = Start<ISyncProcessor>(settings);
+        var ad = _app.Get<ADUtilities>();
+        var job = _app.Get<Utilities>().GenerateSyncJob("PART");
+        ad.CreateGroups(Data().Groups.Concat(new[] { new SyncData.Group { Id = "sr", FormattedName = "Staff Room", Type = "Year" }, new SyncData.Group { Id = "old", FormattedName = "Old Group", Type = "Year" } }).ToList(), job);
+        var excepted = new SyncData.User { UserType = SyncData.UserType.Student, SMSId = "2000", FirstName = "Ben", LastName = "Jones", Username = "bjones", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
+        ad.CreateUserAccount(excepted, job);
+        ad.CreateUserAccount(School.Student(), job);
+        ad.AddUserToGroup(Year9Dn, "CN=Staff Room," + School.Groups, job);
+        ad.AddUserToGroup(Year9Dn, "CN=Old Group," + School.Groups, job);
+        excepted.YearLevel = 10;
+
+        await processor.ProcessDataAsync(Data(School.Student(), excepted), job);
+
+        Assert.NotNull(School.Find(_directory, "CN=Ben Jones,OU=Year 9," + School.Students));
+        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Staff Room," + School.Groups), "member"));
+        Assert.Null(School.Attribute(School.Find(_directory, "CN=Old Group," + School.Groups), "member"));
+        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
+    }
+
+    [Fact]
     public async Task A_full_sync_mails_the_new_accounts_and_its_log()
     {
         using var smtp = new Smtp();
