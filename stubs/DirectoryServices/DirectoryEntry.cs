@@ -143,6 +143,7 @@ namespace System.DirectoryServices
 
     public class PropertyCollection
     {
+        private static readonly HashSet<string> RdnOwned = new(StringComparer.OrdinalIgnoreCase) { "name", "cn", "distinguishedName" };
         private readonly DirectoryEntry _entry;
         private readonly Dictionary<string, PropertyValueCollection> _values = new(StringComparer.OrdinalIgnoreCase);
 
@@ -166,7 +167,7 @@ namespace System.DirectoryServices
         {
             foreach (var values in _values.Values.Where(v => v.Edits.Count > 0))
             {
-                if (values.Name.Equals("cn", StringComparison.OrdinalIgnoreCase) || values.Name.Equals("name", StringComparison.OrdinalIgnoreCase) || values.Name.Equals("distinguishedName", StringComparison.OrdinalIgnoreCase)) continue;
+                if (RdnOwned.Contains(values.Name)) continue;
                 var current = obj.Attributes.TryGetValue(values.Name, out var list) ? list : new List<object>();
                 foreach (var (op, value) in values.Edits)
                 {

@@ -133,7 +133,7 @@ namespace System.DirectoryServices
         {
             if (Find(objects, newDn) != null) throw new DirectoryServicesCOMException("The object already exists.", unchecked((int)0x80071392));
             if (Find(objects, DnName.Parent(newDn)) == null) throw NoSuchObject();
-            string Move(string dn) => DnName.Same(dn, oldDn) ? newDn : DnName.IsUnder(dn, oldDn) ? Normal(dn).Substring(0, Normal(dn).Length - Normal(oldDn).Length) + newDn : dn;
+            string Move(string dn) => DnName.Same(dn, oldDn) ? newDn : DnName.IsUnder(dn, oldDn) ? DnName.Normal(dn).Substring(0, DnName.Normal(dn).Length - DnName.Normal(oldDn).Length) + newDn : dn;
             foreach (var obj in objects)
             {
                 obj.DN = Move(obj.DN);
@@ -156,8 +156,6 @@ namespace System.DirectoryServices
                 values.RemoveAll(v => v is string s && DnName.Same(s, dn));
             }
         }
-
-        private static string Normal(string dn) => DnName.Normal(dn);
 
         public static DirectoryServicesCOMException NoSuchObject() => new("There is no such object on the server.", unchecked((int)0x80072030));
     }
