@@ -12,11 +12,13 @@ public class UtilitiesTests : IDisposable
 
     public void Dispose() => _app.Dispose();
 
-    private static SyncData.User Student() => new()
+    private static SyncData.User Student()
     {
-        UserType = SyncData.UserType.Student, FirstName = "Aroha", LastName = "Smith", Username = "asmith", Password = "Pa55word!",
-        YearLevel = 9, StartDate = new DateTime(2026, 2, 3), ExtendedFields = { new SyncData.FieldObject { Field = "custom1", Value = "blue" } }
-    };
+        var student = School.Student();
+        student.StartDate = new DateTime(2026, 2, 3);
+        student.ExtendedFields.Add(new SyncData.FieldObject { Field = "custom1", Value = "blue" });
+        return student;
+    }
 
     [Fact]
     public void FormatString_fills_user_job_and_extended_tokens_and_leaves_the_rest()
