@@ -162,6 +162,7 @@ public class PageTests : IDisposable
     public void Export_Settings_downloads_settings_json()
     {
         var download = _ctx.JSInterop.SetupVoid("downloadFileFromStream", _ => true);
+        download.SetVoidResult(); // the browser's download completes, so the page closes settings.json
         var layout = _ctx.Render<MainLayout>();
 
         Click(layout, "Export Settings");
