@@ -5,7 +5,6 @@ namespace torveDex.Tests;
 
 public class DirectoryTests : IDisposable
 {
-    private const string Year9Dn = "CN=Aroha Smith,OU=Year 9," + School.Students;
     private readonly string _directory = School.NewDirectory();
     private AppFactory _app;
     private ADUtilities _ad;
@@ -59,8 +58,8 @@ public class DirectoryTests : IDisposable
     {
         var dn = _ad.CreateUserAccount(School.Student(), _job);
 
-        Assert.Equal(Year9Dn, dn);
-        Assert.Equal(Year9Dn, _ad.GetUserDN(new SyncData.User { UserType = SyncData.UserType.Student, Username = "asmith" }, _job));
+        Assert.Equal(School.Year9Dn, dn);
+        Assert.Equal(School.Year9Dn, _ad.GetUserDN(new SyncData.User { UserType = SyncData.UserType.Student, Username = "asmith" }, _job));
         var user = School.Find(_directory, dn);
         Assert.Equal("asmith@school.local", School.Attribute(user, "userPrincipalName"));
         Assert.Equal("1234", School.Attribute(user, "employeeID"));
@@ -74,7 +73,7 @@ public class DirectoryTests : IDisposable
         var student = School.Student(10);
         student.LastName = "Smith-Jones";
 
-        _ad.UpdateUserProperties(student, Year9Dn, _job);
+        _ad.UpdateUserProperties(student, School.Year9Dn, _job);
 
         var moved = School.Find(_directory, "CN=Aroha Smith-Jones,OU=Year 10," + School.Students);
         Assert.NotNull(moved);
@@ -88,12 +87,12 @@ public class DirectoryTests : IDisposable
         _ad.CreateGroups(YearGroups(), _job);
         _ad.CreateUserAccount(School.Student(), _job);
         _ad.UpdateUserGroups(School.Student(), new(), _job);
-        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
+        Assert.Equal(School.Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
 
         _ad.UpdateUserGroups(School.Student(10), new(), _job);
 
         Assert.Null(School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
-        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 10," + School.Groups), "member"));
+        Assert.Equal(School.Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 10," + School.Groups), "member"));
     }
 
     [Fact]
@@ -101,7 +100,7 @@ public class DirectoryTests : IDisposable
     {
         _ad.CreateUserAccount(School.Student(), _job);
 
-        _ad.ProcessLeaverAccount(School.Student(), Year9Dn, _job);
+        _ad.ProcessLeaverAccount(School.Student(), School.Year9Dn, _job);
 
         var leaver = School.Find(_directory, "CN=Aroha Smith,OU=Leavers," + School.Students);
         Assert.False(leaver.Value.GetProperty("enabled").GetBoolean());
@@ -113,11 +112,11 @@ public class DirectoryTests : IDisposable
     {
         _ad.CreateUserAccount(School.Student(), _job);
 
-        _ad.DisableADAccount(Year9Dn, _job);
-        Assert.False(School.Find(_directory, Year9Dn).Value.GetProperty("enabled").GetBoolean());
+        _ad.DisableADAccount(School.Year9Dn, _job);
+        Assert.False(School.Find(_directory, School.Year9Dn).Value.GetProperty("enabled").GetBoolean());
 
-        _ad.DeleteADAccount(Year9Dn, _job);
-        Assert.Null(School.Find(_directory, Year9Dn));
+        _ad.DeleteADAccount(School.Year9Dn, _job);
+        Assert.Null(School.Find(_directory, School.Year9Dn));
     }
 
     [Fact]
@@ -170,8 +169,8 @@ public class DirectoryTests : IDisposable
         _ad.CreateGroups(YearGroups(), _job);
         _ad.CreateUserAccount(School.Student(), _job);
 
-        _ad.AddUserToGroup(Year9Dn, "CN=Year 9," + School.Groups, _job);
-        _ad.AddUserToGroup(Year9Dn, "CN=Year 9," + School.Groups, _job);
+        _ad.AddUserToGroup(School.Year9Dn, "CN=Year 9," + School.Groups, _job);
+        _ad.AddUserToGroup(School.Year9Dn, "CN=Year 9," + School.Groups, _job);
 
         var members = School.Find(_directory, "CN=Year 9," + School.Groups).Value.GetProperty("attributes").GetProperty("member");
         Assert.Equal(1, members.GetArrayLength());

@@ -47,6 +47,9 @@ internal static class School
     public static string Attribute(JsonElement? obj, string name) => obj.Value.GetProperty("attributes").EnumerateObject()
         .Where(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(a => a.Value[0].ToString()).FirstOrDefault();
 
+    /// <summary>Where the sync puts Student() in the seed directory.</summary>
+    public const string Year9Dn = "CN=Aroha Smith,OU=Year 9," + Students;
+
     public static SyncData.User Student(int year = 9) => new()
     {
         UserType = SyncData.UserType.Student, SMSId = "1234", FirstName = "Aroha", LastName = "Smith", Username = "asmith", Password = "Pa55word!", YearLevel = year, StartDate = DateTime.Today

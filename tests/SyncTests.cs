@@ -8,7 +8,6 @@ namespace torveDex.Tests;
 /// <summary>The sync work behind the licence check, as the program's own registrations create it.</summary>
 public class SyncTests : IDisposable
 {
-    private const string Year9Dn = "CN=Aroha Smith,OU=Year 9," + School.Students;
     private readonly string _directory = School.NewDirectory();
     private AppFactory _app;
 
@@ -60,8 +59,8 @@ public class SyncTests : IDisposable
 
         Assert.NotNull(School.Find(_directory, "CN=Year 10," + School.Groups));
         Assert.Equal("YEAR;9", School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "info"));
-        Assert.Equal("asmith", School.Attribute(School.Find(_directory, Year9Dn), "sAMAccountName"));
-        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
+        Assert.Equal("asmith", School.Attribute(School.Find(_directory, School.Year9Dn), "sAMAccountName"));
+        Assert.Equal(School.Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
         Assert.NotNull(School.Find(_directory, "CN=Ben Jones,OU=Year 10," + School.Students));
         Assert.False(School.Find(_directory, "CN=Cara Ngata,OU=Leavers," + School.Students).Value.GetProperty("enabled").GetBoolean());
         Assert.NotNull(School.Find(_directory, "CN=Alan Brown,OU=Staff," + School.Root));
@@ -103,16 +102,16 @@ public class SyncTests : IDisposable
         var excepted = new SyncData.User { UserType = SyncData.UserType.Student, SMSId = "2000", FirstName = "Ben", LastName = "Jones", Username = "bjones", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
         ad.CreateUserAccount(excepted, job);
         ad.CreateUserAccount(School.Student(), job);
-        ad.AddUserToGroup(Year9Dn, "CN=Staff Room," + School.Groups, job);
-        ad.AddUserToGroup(Year9Dn, "CN=Old Group," + School.Groups, job);
+        ad.AddUserToGroup(School.Year9Dn, "CN=Staff Room," + School.Groups, job);
+        ad.AddUserToGroup(School.Year9Dn, "CN=Old Group," + School.Groups, job);
         excepted.YearLevel = 10;
 
         await processor.ProcessDataAsync(Data(School.Student(), excepted), job);
 
         Assert.NotNull(School.Find(_directory, "CN=Ben Jones,OU=Year 9," + School.Students));
-        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Staff Room," + School.Groups), "member"));
+        Assert.Equal(School.Year9Dn, School.Attribute(School.Find(_directory, "CN=Staff Room," + School.Groups), "member"));
         Assert.Null(School.Attribute(School.Find(_directory, "CN=Old Group," + School.Groups), "member"));
-        Assert.Equal(Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
+        Assert.Equal(School.Year9Dn, School.Attribute(School.Find(_directory, "CN=Year 9," + School.Groups), "member"));
     }
 
     [Fact]
