@@ -159,13 +159,14 @@ public class PageTests : IDisposable
     }
 
     [Fact]
-    public void Export_Settings_downloads_settings_json()
+    public async Task Export_Settings_downloads_settings_json()
     {
         var download = _ctx.JSInterop.SetupVoid("downloadFileFromStream", _ => true);
         download.SetVoidResult(); // the browser's download completes, so the page closes settings.json
         var layout = _ctx.Render<MainLayout>();
 
-        Click(layout, "Export Settings");
+        // Awaited, so the handler has made its call and closed settings.json before the next test.
+        await layout.FindAll("button").First(b => b.TextContent.Contains("Export Settings")).ClickAsync(new());
 
         Assert.Equal("settings.json", download.Invocations.Single().Arguments[0]);
     }
