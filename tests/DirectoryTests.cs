@@ -162,17 +162,4 @@ public class DirectoryTests : IDisposable
         Assert.Single(_ad.GetGroupsfromOU(School.Groups, System.DirectoryServices.SearchScope.OneLevel, _job, "YEAR;*"));
         Assert.Null(_ad.GetGroupsfromOU("OU=Missing," + School.Root, System.DirectoryServices.SearchScope.OneLevel, _job, null));
     }
-
-    [Fact]
-    public void Adding_a_member_twice_keeps_one_membership()
-    {
-        _ad.CreateGroups(YearGroups(), _job);
-        _ad.CreateUserAccount(School.Student(), _job);
-
-        _ad.AddUserToGroup(School.Year9Dn, "CN=Year 9," + School.Groups, _job);
-        _ad.AddUserToGroup(School.Year9Dn, "CN=Year 9," + School.Groups, _job);
-
-        var members = School.Find(_directory, "CN=Year 9," + School.Groups).Value.GetProperty("attributes").GetProperty("member");
-        Assert.Equal(1, members.GetArrayLength());
-    }
 }

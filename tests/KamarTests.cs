@@ -34,7 +34,11 @@ public class KamarTests : IDisposable
         return await _app.Client().SendAsync(request);
     }
 
-    private static string DailyLog() => File.ReadAllText(Path.Combine(AppFactory.BaseDir, "Logs", DateTime.Now.ToString("d-M-yyyy") + ".log"));
+    private static string DailyLog()
+    {
+        var log = Path.Combine(AppFactory.BaseDir, "Logs", DateTime.Now.ToString("d-M-yyyy") + ".log");
+        return File.Exists(log) ? File.ReadAllText(log) : "";
+    }
 
     [Fact]
     public async Task A_check_request_answers_the_field_sets_and_an_auth_token()
@@ -78,21 +82,23 @@ public class KamarTests : IDisposable
     [Fact]
     public async Task A_full_sync_is_accepted_and_stops_at_the_licence_check()
     {
+        int before = DailyLog().Length;
         var response = await Post("full");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        for (int i = 0; i < 50 && !DailyLog().Contains("IS NOT LICENCED"); i++) await Task.Delay(100);
-        Assert.Contains("*** SOLVORIA IS NOT LICENCED, CANNOT RUN SYNC. ***", DailyLog());
+        for (int i = 0; i < 50 && !DailyLog()[before..].Contains("IS NOT LICENCED"); i++) await Task.Delay(100);
+        Assert.Contains("*** SOLVORIA IS NOT LICENCED, CANNOT RUN SYNC. ***", DailyLog()[before..]);
     }
 
     [Fact]
     public async Task A_part_sync_with_its_switch_off_is_answered_and_skipped()
     {
+        int before = DailyLog().Length;
         var response = await Post("part");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("\"Result\":\"OK\"", await response.Content.ReadAsStringAsync());
-        Assert.Contains("Processing of 'PART' sync data is switched off", DailyLog());
+        Assert.Contains("Processing of 'PART' sync data is switched off", DailyLog()[before..]);
     }
 
     [Fact]

@@ -126,13 +126,16 @@ public class SyncTests : IDisposable
         settings.Service.EmailLog = true;
         settings.Service.EmailLogAddress = "it@school.local";
         var processor = Start<ISyncProcessor>(settings);
+        var student = School.Student();
+        student.TutorClass = "9KWH";
 
-        await processor.ProcessDataAsync(Data(School.Student()), _app.Get<Utilities>().GenerateSyncJob("FULL"));
+        await processor.ProcessDataAsync(Data(student), _app.Get<Utilities>().GenerateSyncJob("FULL"));
 
         var messages = smtp.Messages();
         var accounts = messages.Single(m => m.Contains("Subject: New Student Accounts"));
         Assert.Contains("office@school.local", accounts);
-        Assert.Contains("asmith", accounts);
+        Assert.Contains("<td>asmith</td>", accounts);
+        Assert.Contains("<td>9 / 9KWH</td>", accounts);
         Assert.Contains("Subject: solvoRia Log", messages.Single(m => m.Contains("To: it@school.local")));
     }
 

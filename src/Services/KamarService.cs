@@ -768,7 +768,7 @@ namespace torveDex.Services
                     sMember.ExtendedFields.Add(new Data.SyncData.FieldObject { Field = "signedagreement", Value = signedAgreement.ToString() });
 
                     var accountDisabled = false;
-                    if (kmrStudent.AccountDisabled == 0)
+                    if (kmrStudent.AccountDisabled != 1)
                     {
                         accountDisabled = false;
                     }
@@ -777,7 +777,7 @@ namespace torveDex.Services
                         accountDisabled = true;
                     }
                     _logging.Log(Level.Debug, $"  -Account Disabled (Ext): {accountDisabled.ToString().ToUpper()}", syncJob.LogFile);
-                    sMember.ExtendedFields.Add(new Data.SyncData.FieldObject { Field = "accountdisabled", Value = accountDisabled.ToString() });
+                    sMember.ExtendedFields.Add(new Data.SyncData.FieldObject { Field = "accountdisabled", Value = accountDisabled ? "1" : "0" });
 
                     _logging.Log(Level.Debug, $"  -Custom 1 (Ext):         {kmrStudent.Custom?.Custom1}", syncJob.LogFile);
                     sMember.ExtendedFields.Add(new Data.SyncData.FieldObject { Field = "custom1", Value = kmrStudent.Custom?.Custom1 });

@@ -44,9 +44,14 @@ namespace torveDex.Services
         /// </summary>
         public string DecryptString(string cipherText)
         {
-            if (string.IsNullOrEmpty(cipherText)) return string.Empty;
+            if (string.IsNullOrEmpty(cipherText))
+            {
+                return string.Empty;
+            }
             if (cipherText.Length % 4 != 0 || !Convert.TryFromBase64String(cipherText, new byte[cipherText.Length], out int length) || length % 16 != 0)
+            {
                 return cipherText;
+            }
             try
             {
                 return AppLicence.DecryptString(_key, cipherText, _logging) ?? string.Empty;
@@ -68,14 +73,20 @@ namespace torveDex.Services
         /// </summary>
         public string FormatString(SyncData.User user, string format, SyncJob syncJob)
         {
-            if (string.IsNullOrEmpty(format)) return string.Empty;
+            if (string.IsNullOrEmpty(format))
+            {
+                return string.Empty;
+            }
 
             var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (user != null)
             {
                 foreach (var field in user.ExtendedFields ?? new List<SyncData.FieldObject>())
                 {
-                    if (!string.IsNullOrEmpty(field.Field)) values[field.Field] = field.Value;
+                    if (!string.IsNullOrEmpty(field.Field))
+                    {
+                        values[field.Field] = field.Value;
+                    }
                 }
                 values["smsid"] = user.SMSId;
                 values["firstname"] = user.FirstName;
@@ -104,7 +115,10 @@ namespace torveDex.Services
             }
             values["timestamp"] = (syncJob?.TimeStamp ?? DateTime.Now).ToString("dd/MM/yyyy HH:mm:ss");
             values["jobcode"] = syncJob?.JobCode;
-            if (!string.IsNullOrEmpty(syncJob?.DataFile)) values["datafile"] = syncJob.DataFile;
+            if (!string.IsNullOrEmpty(syncJob?.DataFile))
+            {
+                values["datafile"] = syncJob.DataFile;
+            }
 
             return Regex.Replace(format, @"\{([^{}]+)\}", m => values.TryGetValue(m.Groups[1].Value, out var value) ? value ?? string.Empty : m.Value);
         }
@@ -176,11 +190,14 @@ namespace torveDex.Services
             var cutOff = DateTime.Now.AddDays(-_settings.CurrentValue.Service.KeepLogDataDays);
             foreach (var file in new DirectoryInfo(folder).GetFiles(pattern))
             {
-                if (file.LastWriteTime < cutOff) file.Delete();
+                if (file.LastWriteTime < cutOff)
+                {
+                    file.Delete();
+                }
             }
         }
 
-        // The last full sync's counts, kept beside settings.json and out of the purged Data folder.
+        // The first full sync's counts, kept beside settings.json and out of the purged Data folder.
         private static string CountsFile => Path.Combine(AppContext.BaseDirectory, "counts.json");
 
         public int LastCount(CountType type)
@@ -258,12 +275,15 @@ namespace torveDex.Services
 
         public string GetNewUserEmailContent(SyncData.User user, SyncJob syncJob)
         {
-            return FormatString(user, "<tr><td>{firstname} {lastname}</td><td>{username}</td><td>{password}</td><td>{email}</td><td>{yearlevel}{tutorclass}</td><td>{startdate}</td></tr>", syncJob);
+            return FormatString(user, "<tr><td>{firstname} {lastname}</td><td>{username}</td><td>{password}</td><td>{email}</td><td>{yearlevel} / {tutorclass}</td><td>{startdate}</td></tr>", syncJob);
         }
 
         public string GetNewUserEmailHTML(string content, string userType)
         {
-            if (string.IsNullOrEmpty(content)) return string.Empty;
+            if (string.IsNullOrEmpty(content))
+            {
+                return string.Empty;
+            }
             return $"<html><body><h3>New {userType} Accounts</h3><table border=\"1\" cellpadding=\"4\"><tr><th>Name</th><th>Username</th><th>Password</th><th>Email</th><th>Year / Tutor</th><th>Start Date</th></tr>{content}</table></body></html>";
         }
     }

@@ -1152,7 +1152,7 @@ namespace torveDex.Services
                     // Username Handling
                     if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.DataSource)
                     {
-                        // In Username mode the Active Directory username is preferred over the
+                        // In DataSource mode the Active Directory username is preferred over the
                         // plain username. If neither is present, Username keeps its default.
                         if (student.Identifiers?.Data?.ActiveDirectoryUsername is not null)
                         {

@@ -74,13 +74,10 @@ namespace torveDex.Components.Pages
 
         string exceptionException;
 
-        DirectoryObject _groupdirectoryobject;
         IEnumerable<DirectoryObject> _groupdirectoryobjects;
 
-        [Inject] private Radzen.NotificationService NotificationService { get; set; }
         [Inject] private DialogService DialogService { get; set; }
         [Inject] private ADUtilities _adutilities { get; set; }
-        [Inject] private ISettingsService _settingsservice { get; set; }
         [Inject] private IOptionsMonitor<Data.Settings> _settings { get; set; }
         /// <summary>
         /// Staff OU types are "Base", "Leaver" and free text: with more than one OU, a staff member
@@ -139,11 +136,6 @@ namespace torveDex.Components.Pages
             InvokeAsync(StateHasChanged);
         }
 
-        private void ShowNotification(NotificationMessage message)
-        {
-            NotificationService.Notify(message);
-        }
-
         /// <summary>
         /// True when the attribute is in requiredAttributes; comparison is case-sensitive.
         /// </summary>
@@ -177,8 +169,8 @@ namespace torveDex.Components.Pages
 
         /// <summary>
         /// Keeps the row's current type in the choices and removes every type held by another row,
-        /// so one type cannot be assigned twice. For example, if rows hold "Year 1" and "Year 2"
-        /// and this row is "Year 2", the list keeps "Year 2" but not "Year 1". The original Type
+        /// so one type cannot be assigned twice. For example, if rows hold "Base" and "Leaver" and
+        /// this row is "Leaver", the list keeps "Leaver" but not "Base". The original Type
         /// and DN are saved first so Cancel can restore them.
         /// </summary>
         private async Task EditOURow(OUEntry ouentry)

@@ -41,8 +41,8 @@ namespace torveDex.Components.Pages
         IList<AccountException> selectedException;
 
         /// <summary>
-        /// The student lists start empty rather than null, so the grids can render before the loads
-        /// in OnInitializedAsync finish.
+        /// The student lists start empty rather than null, so nothing binds to null before
+        /// OnInitialized points them at the settings.
         /// </summary>
         IEnumerable<OUEntry> studentOUs = [];
         IEnumerable<AttributeEntry> studentAttributes = [];
