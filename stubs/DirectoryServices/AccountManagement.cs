@@ -54,7 +54,7 @@ namespace System.DirectoryServices.AccountManagement
         internal DirectoryEntry Entry(string dn)
         {
             if (!DirectoryStore.CheckCredentials(User, Password)) throw new AuthenticationException("The user name or password is incorrect.");
-            if (DirectoryStore.Read(objects => DirectoryStore.Find(objects, Container)) == null) throw new PrincipalOperationException("There is no such object on the server.");
+            if (DirectoryStore.Get(Container) == null) throw new PrincipalOperationException("There is no such object on the server.");
             return new DirectoryEntry("LDAP:///" + dn, User, Password, AuthenticationTypes.Secure);
         }
 
@@ -131,8 +131,8 @@ namespace System.DirectoryServices.AccountManagement
             var dn = context.Find(o => o.Is(probe.ObjectClass) && !o.Is("computer") && (identityType switch
             {
                 IdentityType.DistinguishedName => DnName.Same(o.DN, identityValue),
-                IdentityType.SamAccountName => o.Values("sAMAccountName").Any(v => string.Equals(v?.ToString(), identityValue.Split('\\')[^1], StringComparison.OrdinalIgnoreCase)),
-                IdentityType.UserPrincipalName => o.Values("userPrincipalName").Any(v => string.Equals(v?.ToString(), identityValue, StringComparison.OrdinalIgnoreCase)),
+                IdentityType.SamAccountName => o.Has("sAMAccountName", identityValue.Split('\\')[^1]),
+                IdentityType.UserPrincipalName => o.Has("userPrincipalName", identityValue),
                 _ => string.Equals(DnName.Value(o.DN), identityValue, StringComparison.OrdinalIgnoreCase)
             })).FirstOrDefault();
             if (dn == null) return null;
@@ -168,7 +168,7 @@ namespace System.DirectoryServices.AccountManagement
         public string HomeDirectory { get => Get("homeDirectory") as string; set => Set("homeDirectory", value); }
         public string HomeDrive { get => Get("homeDrive") as string; set => Set("homeDrive", value); }
 
-        private DirObject Stored => Entry == null ? null : DirectoryStore.Read(objects => DirectoryStore.Find(objects, Entry.Dn));
+        private DirObject Stored => Entry == null ? null : DirectoryStore.Get(Entry.Dn);
 
         public bool? Enabled { get => _enabled ?? Stored?.Enabled; set => _enabled = value; }
         public bool PasswordNeverExpires { get => _passwordNeverExpires ?? Stored?.PasswordNeverExpires ?? false; set => _passwordNeverExpires = value; }

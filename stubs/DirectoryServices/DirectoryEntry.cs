@@ -60,7 +60,7 @@ namespace System.DirectoryServices
         {
             if (!DirectoryStore.Serves(_server)) throw new DirectoryServicesCOMException("The server is not operational.", unchecked((int)0x8007203A));
             if (!DirectoryStore.CheckCredentials(Username, _password)) throw new DirectoryServicesCOMException("The user name or password is incorrect.", unchecked((int)0x8007052E));
-            if (!IsNew && DirectoryStore.Read(objects => DirectoryStore.Find(objects, Dn)) == null) throw DirectoryStore.NoSuchObject();
+            if (!IsNew && DirectoryStore.Get(Dn) == null) throw DirectoryStore.NoSuchObject();
         }
 
         public void RefreshCache()
@@ -155,7 +155,7 @@ namespace System.DirectoryServices
             {
                 if (!_values.TryGetValue(propertyName, out var values))
                 {
-                    var stored = _entry.IsNew ? new List<object>() : DirectoryStore.Read(objects => DirectoryStore.Find(objects, _entry.Dn)?.Values(propertyName).ToList() ?? new List<object>());
+                    var stored = _entry.IsNew ? new List<object>() : DirectoryStore.Values(_entry.Dn, propertyName);
                     _values[propertyName] = values = new PropertyValueCollection(propertyName, stored);
                 }
                 return values;
@@ -281,8 +281,7 @@ namespace System.DirectoryServices
 
         internal ResultPropertyCollection(DirectoryEntry entry) => _entry = entry;
 
-        public ResultPropertyValueCollection this[string name] =>
-            new(DirectoryStore.Read(objects => DirectoryStore.Find(objects, _entry.Dn)?.Values(name).ToList() ?? new List<object>()));
+        public ResultPropertyValueCollection this[string name] => new(DirectoryStore.Values(_entry.Dn, name));
     }
 
     public class ResultPropertyValueCollection : IEnumerable

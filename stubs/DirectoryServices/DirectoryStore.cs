@@ -20,7 +20,10 @@ namespace System.DirectoryServices
         [JsonPropertyName("allowReversiblePasswordEncryption")] public bool AllowReversiblePasswordEncryption { get; set; }
         [JsonPropertyName("passwordExpired")] public bool PasswordExpired { get; set; }
 
-        public bool Is(string objectClass) => Values("objectClass").Any(c => string.Equals(c?.ToString(), objectClass, StringComparison.OrdinalIgnoreCase));
+        public bool Is(string objectClass) => Has("objectClass", objectClass);
+
+        /// <summary>True when one of the attribute's values is this text, compared case-insensitively.</summary>
+        public bool Has(string attribute, string value) => Values(attribute).Any(v => string.Equals(v?.ToString(), value, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Stored values, with distinguishedName, name and cn taken from the DN.</summary>
         public List<object> Values(string attribute)
@@ -103,6 +106,12 @@ namespace System.DirectoryServices
 
         public static DirObject Find(List<DirObject> objects, string dn) => objects.FirstOrDefault(o => DnName.Same(o.DN, dn));
 
+        /// <summary>The stored object of a DN, or null.</summary>
+        public static DirObject Get(string dn) => Read(objects => Find(objects, dn));
+
+        /// <summary>A copy of the stored values of an attribute; none when the object or attribute is missing.</summary>
+        public static List<object> Values(string dn, string attribute) => Read(objects => Find(objects, dn)?.Values(attribute).ToList() ?? new List<object>());
+
         public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password ?? string.Empty)));
 
         /// <summary>The DNS domain of the directory, e.g. "school.local" for DC=school,DC=local.</summary>
@@ -124,8 +133,7 @@ namespace System.DirectoryServices
         {
             if (username == null) return true;
             var sam = username.Contains('\\') ? username.Substring(username.IndexOf('\\') + 1) : username.Split('@')[0];
-            return Read(objects => objects.Any(o => o.Is("user") && o.Enabled && o.PasswordHash == Hash(password)
-                && o.Values("sAMAccountName").Any(v => string.Equals(v?.ToString(), sam, StringComparison.OrdinalIgnoreCase))));
+            return Read(objects => objects.Any(o => o.Is("user") && o.Enabled && o.PasswordHash == Hash(password) && o.Has("sAMAccountName", sam)));
         }
 
         /// <summary>Moves an object and everything below it to a new DN, and follows it in every DN-valued attribute.</summary>

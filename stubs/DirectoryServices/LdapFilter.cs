@@ -55,10 +55,6 @@ namespace System.DirectoryServices
         private static Func<DirObject, bool> Item(string attribute, string value)
         {
             var pieces = value.Split('*').Select(Unescape).ToList();
-            if (pieces.Count == 1)
-            {
-                return o => o.Values(attribute).Any(v => string.Equals(v?.ToString(), pieces[0], StringComparison.OrdinalIgnoreCase));
-            }
             return o => o.Values(attribute).Any(v => Wildcard(v?.ToString() ?? string.Empty, pieces));
         }
 
