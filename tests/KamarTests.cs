@@ -34,9 +34,9 @@ public class KamarTests : IDisposable
         return await _app.Client().SendAsync(request);
     }
 
-    private static string DailyLog()
+    private string DailyLog()
     {
-        var log = Path.Combine(AppFactory.BaseDir, "Logs", DateTime.Now.ToString("d-M-yyyy") + ".log");
+        var log = _app.Get<ISyncLoggingService>().GetLogPath() + DateTime.Now.ToString("d-M-yyyy") + ".log";
         return File.Exists(log) ? File.ReadAllText(log) : "";
     }
 

@@ -38,6 +38,8 @@ public class SyncTests : IDisposable
         Groups = new() { new() { Id = "9", Name = "Year 9", FormattedName = "Year 9", Type = "Year" }, new() { Id = "10", Name = "Year 10", FormattedName = "Year 10", Type = "Year" } }
     };
 
+    private static SyncData.User Ben() => new() { UserType = SyncData.UserType.Student, SMSId = "2000", FirstName = "Ben", LastName = "Jones", Username = "bjones", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
+
     private static SyncData.User Staff() => new() { UserType = SyncData.UserType.Staff, SMSId = "ABR", StaffCode = "ABR", FirstName = "Alan", LastName = "Brown", Username = "abrown", StartDate = DateTime.Today };
 
     [Fact]
@@ -46,7 +48,7 @@ public class SyncTests : IDisposable
         var processor = Start<ISyncProcessor>(SyncSettings());
         var ad = _app.Get<ADUtilities>();
         var job = _app.Get<Utilities>().GenerateSyncJob("FULL");
-        var mover = new SyncData.User { UserType = SyncData.UserType.Student, SMSId = "2000", FirstName = "Ben", LastName = "Jones", Username = "bjones", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
+        var mover = Ben();
         var leaver = new SyncData.User { UserType = SyncData.UserType.Student, SMSId = "3000", FirstName = "Cara", LastName = "Ngata", Username = "cngata", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
         ad.CreateUserAccount(mover, job);
         ad.CreateUserAccount(leaver, job);
@@ -99,7 +101,7 @@ public class SyncTests : IDisposable
         var ad = _app.Get<ADUtilities>();
         var job = _app.Get<Utilities>().GenerateSyncJob("PART");
         ad.CreateGroups(Data().Groups.Concat(new[] { new SyncData.Group { Id = "sr", FormattedName = "Staff Room", Type = "Year" }, new SyncData.Group { Id = "old", FormattedName = "Old Group", Type = "Year" } }).ToList(), job);
-        var excepted = new SyncData.User { UserType = SyncData.UserType.Student, SMSId = "2000", FirstName = "Ben", LastName = "Jones", Username = "bjones", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
+        var excepted = Ben();
         ad.CreateUserAccount(excepted, job);
         ad.CreateUserAccount(School.Student(), job);
         ad.AddUserToGroup(School.Year9Dn, "CN=Staff Room," + School.Groups, job);
