@@ -104,12 +104,15 @@ public class KamarTests : IDisposable
     [Fact]
     public async Task A_dump_writes_the_body_into_the_Data_folder()
     {
-        var before = Directory.Exists(Path.Combine(AppFactory.BaseDir, "Data")) ? Directory.GetFiles(Path.Combine(AppFactory.BaseDir, "Data"), "KamarData-*.json") : Array.Empty<string>();
+        string[] Dumps() => Directory.Exists(Path.Combine(AppFactory.BaseDir, "Data")) ? Directory.GetFiles(Path.Combine(AppFactory.BaseDir, "Data"), "KamarData-*.json") : Array.Empty<string>();
+        var before = Dumps();
 
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Post("full", "/kamar/dump", password: "wrong")).StatusCode);
+        Assert.Equal(before, Dumps());
         var response = await Post("full", "/kamar/dump");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        var dump = Directory.GetFiles(Path.Combine(AppFactory.BaseDir, "Data"), "KamarData-*.json").Except(before).Single();
+        var dump = Dumps().Except(before).Single();
         Assert.Equal(Body("full")[..40], File.ReadAllText(dump)[..40]);
     }
 }

@@ -208,7 +208,8 @@ public class SyncTests : IDisposable
     public void KAMAR_groups_ids_passwords_and_dates_are_read_as_KAMAR_sends_them()
     {
         var settings = School.Settings();
-        settings.Groups = new() { new GroupObject { Type = "Class", SMS = SMS.KAMAR, Name = "{groupname}", Email = "{groupname}@s.example", Description = "Class {groupname} ({kamar.type})", ProcessStudents = true } };
+        settings.Groups = new() { new GroupObject { Type = "Class", SMS = SMS.KAMAR, Name = "{groupname}", Email = "{groupname}@s.example", Description = "Class {groupname} ({kamar.type})", ProcessStudents = true },
+            new GroupObject { Type = "Group", SMS = SMS.KAMAR, Name = "{groupname}", Email = "{groupname}@s.example", ProcessStudents = true, ProcessExceptions = true, Exceptions = { "Detention" } } };
         var kamar = Start<KamarService>(settings);
         var job = _app.Get<Utilities>().GenerateSyncJob("FULL");
         var maths = new KamarData.Group { Type = "Class", Subject = "10MAT", Coreoption = "1", Description = "Year 10 Maths" };
@@ -217,6 +218,9 @@ public class SyncTests : IDisposable
         Assert.Equal(("10mat-1", "class", "10MAT-1", "Class 10MAT-1 (Year 10 Maths)", "10mat-1@s.example"), (group.Id, group.Type, group.FormattedName, group.Description, group.Email));
         Assert.Equal("10mat", kamar.GetKamarGroupId(maths, true));
         Assert.Equal("42", kamar.GetKamarGroupId(new KamarData.Group { Type = "Group", Ref = 42 }));
+        Assert.Equal("10mat-", kamar.GetKamarGroupId(new KamarData.Group { Type = "Class", Subject = "10MAT" }));
+        Assert.Equal("Chess", kamar.FormatKamarGroup(new KamarData.Group { Type = "Group", Ref = 7, Name = "Chess" }, job).FormattedName);
+        Assert.Null(kamar.FormatKamarGroup(new KamarData.Group { Type = "Group", Ref = 8, Name = "After school", Description = "detention" }, job));
         Assert.Equal("Passw0rd!", kamar.DecryptPasswordFromKamar("Hc7icIOMs+r4ZtLtj+VL+A=="));
         Assert.Equal("", kamar.DecryptPasswordFromKamar("x"));
         Assert.Equal(new DateTime(2026, 12, 13, 15, 30, 0), kamar.ConvertKamarDateTime("20261213153000"));

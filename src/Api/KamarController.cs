@@ -68,17 +68,7 @@ public class KamarController : ControllerBase
         string dtString = dt.ToString("ddMMyy-HHmmss");
         var filePath = Path.Combine(dataDirectory, "KamarData-" + dtString + ".json");
 
-        _logging.Log(Level.Info, $" Dumping data to: {filePath}");
         string jsonBody = await Request.GetRawBodyAsync();
-
-        try
-        {
-            System.IO.File.WriteAllText(filePath, jsonBody);
-        }
-        catch (Exception writeEx)
-        {
-            _logging.Log(Level.Error, $"Failed to write dump file: {writeEx.Message}");
-        }
 
         var response = new KamarResponse();
         response.SMSDirectoryData.Error = 0;
@@ -106,7 +96,7 @@ public class KamarController : ControllerBase
                 if (authValues.Scheme == "Basic")
                 {
                     byte[] authHeaderBytes = Convert.FromBase64String(authValues.Parameter);
-                    string[] authHeaderDecodedBytes = Encoding.UTF8.GetString(authHeaderBytes).Split(':');
+                    string[] authHeaderDecodedBytes = Encoding.UTF8.GetString(authHeaderBytes).Split(':', 2);
                     var authHeaderUsername = authHeaderDecodedBytes[0];
                     var authHeaderPassword = authHeaderDecodedBytes[1];
                     _logging.Log(Level.Debug, $"Authorization Username: {authHeaderUsername}");
@@ -158,6 +148,16 @@ public class KamarController : ControllerBase
             authErr.SMSDirectoryData.Result = "Authorization Exception. Check solvoRia Logs";
             string responseBody = JsonConvert.SerializeObject(authErr);
             return Unauthorized(responseBody);
+        }
+
+        _logging.Log(Level.Info, $" Dumping data to: {filePath}");
+        try
+        {
+            System.IO.File.WriteAllText(filePath, jsonBody);
+        }
+        catch (Exception writeEx)
+        {
+            _logging.Log(Level.Error, $"Failed to write dump file: {writeEx.Message}");
         }
 
 
@@ -296,7 +296,7 @@ public class KamarController : ControllerBase
             {
                 kamarData = JsonConvert.DeserializeObject<KamarData.Rootobject>(jsonBody);
             }
-            catch (JsonReaderException ex)
+            catch (JsonException ex)
             {
                 _logging.Log(Level.Error, $"JSON Deserialization Error: {ex.Message}");
                 return BadRequest("{\"SMSDirectoryData\": {\"error\": 400,\"result\": \"JSON Deserialization Error. Check solvoRia Logs\",\"service\": \"" + serviceName + "\",\"version\": \"" + serviceVersion + "\",\"status\": \"Error\"}}");
@@ -316,7 +316,7 @@ public class KamarController : ControllerBase
                     if (authValues.Scheme == "Basic")
                     {
                         byte[] authHeaderBytes = Convert.FromBase64String(authValues.Parameter);
-                        string[] authHeaderDecodedBytes = Encoding.UTF8.GetString(authHeaderBytes).Split(':');
+                        string[] authHeaderDecodedBytes = Encoding.UTF8.GetString(authHeaderBytes).Split(':', 2);
                         var authHeaderUsername = authHeaderDecodedBytes[0];
                         var authHeaderPassword = authHeaderDecodedBytes[1];
                         _logging.Log(Level.Debug, $"Authorization Username: {authHeaderUsername}");
@@ -413,8 +413,8 @@ public class KamarController : ControllerBase
                     _logging.Log(Level.Info, "Request Type: " + kamarData.SMSDirectoryData.Sync.ToUpper());
                     _logging.Log(Level.Debug, "SMS:         " + kamarData.SMSDirectoryData.Sms);
                     _logging.Log(Level.Debug, "Version:     " + kamarData.SMSDirectoryData.Version);
-                    _logging.Log(Level.Debug, "MoE Number:  " + kamarData.SMSDirectoryData.Schools?[0].MoeCode?.ToString());
-                    _logging.Log(Level.Debug, "School:      " + kamarData.SMSDirectoryData.Schools?[0].Name);
+                    _logging.Log(Level.Debug, "MoE Number:  " + kamarData.SMSDirectoryData.Schools?.FirstOrDefault()?.MoeCode?.ToString());
+                    _logging.Log(Level.Debug, "School:      " + kamarData.SMSDirectoryData.Schools?.FirstOrDefault()?.Name);
 
 
                     // **** CHECK TYPE ****

@@ -707,49 +707,49 @@ namespace torveDex.Services
                                 _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
                             }
                         }
-                        if (!string.IsNullOrWhiteSpace(kmrStudent.Tutor))
-                        {
-                            var kgroup = new Data.KamarData.Group { Type = "Tutor", Name = kmrStudent.Tutor };
-                            var groupId = GetKamarGroupId(kgroup, false);
-
-                            var group = syncData.Groups.Where(x => x.Id == groupId && x.Type == kgroup.Type.ToLower()).FirstOrDefault();
-
-                            if (group != null)
-                            {
-                                sMember.Groups.Add(group.Id);
-                                _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
-                            }
-                        }
-                        if (!string.IsNullOrWhiteSpace(kmrStudent.House))
-                        {
-                            var kgroup = new Data.KamarData.Group { Type = "House", Name = kmrStudent.House };
-                            var groupId = GetKamarGroupId(kgroup, false);
-
-                            var group = syncData.Groups.Where(x => x.Id == groupId && x.Type == kgroup.Type.ToLower()).FirstOrDefault();
-
-                            if (group != null)
-                            {
-                                sMember.Groups.Add(group.Id);
-                                _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
-                            }
-                        }
-                        if (!string.IsNullOrWhiteSpace(kmrStudent.Whanau))
-                        {
-                            var kgroup = new Data.KamarData.Group { Type = "Whanau", Name = kmrStudent.Whanau };
-                            var groupId = GetKamarGroupId(kgroup, false);
-
-                            var group = syncData.Groups.Where(x => x.Id == groupId && x.Type == kgroup.Type.ToLower()).FirstOrDefault();
-
-                            if (group != null)
-                            {
-                                sMember.Groups.Add(group.Id);
-                                _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
-                            }
-                        }
                     }
                     else
                     {
                         _logging.Log(Level.Debug, $"  -Groups:                 0", syncJob.LogFile);
+                    }
+                    if (!string.IsNullOrWhiteSpace(kmrStudent.Tutor))
+                    {
+                        var kgroup = new Data.KamarData.Group { Type = "Tutor", Name = kmrStudent.Tutor };
+                        var groupId = GetKamarGroupId(kgroup, false);
+
+                        var group = syncData.Groups.Where(x => x.Id == groupId && x.Type == kgroup.Type.ToLower()).FirstOrDefault();
+
+                        if (group != null)
+                        {
+                            sMember.Groups.Add(group.Id);
+                            _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
+                        }
+                    }
+                    if (!string.IsNullOrWhiteSpace(kmrStudent.House))
+                    {
+                        var kgroup = new Data.KamarData.Group { Type = "House", Name = kmrStudent.House };
+                        var groupId = GetKamarGroupId(kgroup, false);
+
+                        var group = syncData.Groups.Where(x => x.Id == groupId && x.Type == kgroup.Type.ToLower()).FirstOrDefault();
+
+                        if (group != null)
+                        {
+                            sMember.Groups.Add(group.Id);
+                            _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
+                        }
+                    }
+                    if (!string.IsNullOrWhiteSpace(kmrStudent.Whanau))
+                    {
+                        var kgroup = new Data.KamarData.Group { Type = "Whanau", Name = kmrStudent.Whanau };
+                        var groupId = GetKamarGroupId(kgroup, false);
+
+                        var group = syncData.Groups.Where(x => x.Id == groupId && x.Type == kgroup.Type.ToLower()).FirstOrDefault();
+
+                        if (group != null)
+                        {
+                            sMember.Groups.Add(group.Id);
+                            _logging.Log(Level.Debug, $"    -({group.Id}) {group.Type}: {group.Name}", syncJob.LogFile);
+                        }
                     }
 
                     _logging.Log(Level.Debug, $"  -Photocopier ID (Ext):   {kmrStudent.PhotocopierId}", syncJob.LogFile);
@@ -900,7 +900,7 @@ namespace torveDex.Services
                 {
                     foreach (var exception in group.Exceptions)
                     {
-                        if (kgroup.Type.ToLower() == "group" && kgroup.Description.ToLower() == exception.ToLower())
+                        if (kgroup.Type.ToLower() == "group" && kgroup.Description?.ToLower() == exception.ToLower())
                         {
                             return null;
                         }
@@ -993,7 +993,7 @@ namespace torveDex.Services
                 }
                 else
                 {
-                    return kgroup.Subject.ToLower() + "-" + kgroup.Coreoption.ToLower();
+                    return kgroup.Subject.ToLower() + "-" + kgroup.Coreoption?.ToLower();
                 }
             }
 
@@ -1053,8 +1053,9 @@ namespace torveDex.Services
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _logging.Log(Level.Warning, $"Failed to decrypt a Kamar password: {ex.Message}");
                 return string.Empty;
             }
             return decryptedPassword;
