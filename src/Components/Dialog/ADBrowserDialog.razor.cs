@@ -35,7 +35,7 @@ public partial class ADBrowserDialog : ComponentBase
     {
         var value = args.Value as DirectoryObject;
         args.Children.Data = _adutilities.GetAllOUs(value.DN);
-        args.Children.TextProperty = value.Name;
+        args.Children.TextProperty = "Name";
         // Every child is marked as expandable without checking, so units with no sub-units still
         // show an expander, and expanding them loads an empty list.
         args.Children.HasChildren = (directoryobject) => true;

@@ -168,7 +168,7 @@ namespace torveDex.Components.Dialog
             if (_settings.CurrentValue.Service.AdditionalSyncTimes.Count > 0)
             {
                 //check to make sure newtime is at least one hour before any AdditionalSyncTimes
-                if (newtime.AddHours(1) > _settings.CurrentValue.Service.AdditionalSyncTimes[0])
+                if (newtime.ToTimeSpan() + TimeSpan.FromHours(1) > _settings.CurrentValue.Service.AdditionalSyncTimes[0].ToTimeSpan())
                 {
                     errorMessage = "Initial sync time must be at least 1 hour before the first additional sync time.";
                     showError = true;
@@ -191,14 +191,17 @@ namespace torveDex.Components.Dialog
         }
         
         /// <summary>
-        /// Elapsed runs on a thread-pool thread, so the re-render is marshalled through InvokeAsync
+        /// Elapsed runs on a thread-pool thread, so hiding the error and the re-render are marshalled through InvokeAsync
         /// onto the component's dispatcher.
         /// </summary>
         private void hideError(Object? source, ElapsedEventArgs e)
         {
             errorTimeout.Stop();
-            showError = false;
-            InvokeAsync(StateHasChanged);
+            InvokeAsync(() =>
+            {
+                showError = false;
+                StateHasChanged();
+            });
         }
         
         public void Dispose()

@@ -172,7 +172,7 @@ namespace torveDex.Components.Dialog
             {
                 // For example, with SyncTime 06:00, a new time of 06:30 is less than 07:00 and is
                 // rejected, while 07:00 is accepted.
-                if (newtime < _settings.CurrentValue.Service.SyncTime.AddHours(1))
+                if (newtime.ToTimeSpan() < _settings.CurrentValue.Service.SyncTime.ToTimeSpan() + TimeSpan.FromHours(1))
                 {
                     errorMessage = "Additional sync times must be at least 1 hour after the main sync time.";
                     showError = true;
@@ -182,7 +182,7 @@ namespace torveDex.Components.Dialog
             {
                 var lastTime = _settings.CurrentValue.Service.AdditionalSyncTimes.Last();
                 // For example, with a last time of 14:00, 14:59 is rejected and 15:00 is accepted.
-                if (newtime < lastTime.AddHours(1))
+                if (newtime.ToTimeSpan() < lastTime.ToTimeSpan() + TimeSpan.FromHours(1))
                 {
                     errorMessage = "Additional sync times must be at least 1 hour after the last additional sync time.";
                     showError = true;
@@ -216,13 +216,16 @@ namespace torveDex.Components.Dialog
         }
 
         /// <summary>
-        /// Runs on the timer's thread, so StateHasChanged goes through InvokeAsync.
+        /// Runs on the timer's thread, so hiding the error and StateHasChanged go through InvokeAsync.
         /// </summary>
         private void hideError(Object? source, ElapsedEventArgs e)
         {
             errorTimeout.Stop();
-            showError = false;
-            InvokeAsync(StateHasChanged);
+            InvokeAsync(() =>
+            {
+                showError = false;
+                StateHasChanged();
+            });
         }
         public void Dispose()
         {

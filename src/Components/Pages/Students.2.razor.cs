@@ -280,6 +280,8 @@ namespace torveDex.Components.Pages
         private void OnUpdateAttributeRow(AttributeEntry attributeentry)
         {
             ResetAttribute();
+            attributeValue = null;
+            attributeAttribute = null;
         }
         /// <summary>
         /// An empty value is rejected. Clearing an attribute uses the literal value "&lt;clear&gt;"
