@@ -69,9 +69,16 @@ public class DirectoryTests : IDisposable
     [Fact]
     public void UpdateUserProperties_changes_attributes_and_moves_the_user_to_the_new_year()
     {
+        var settings = School.Settings();
+        settings.Students.ADAttributes.Add(new() { Attribute = "TerminalServicesProfilePath", Value = @"\\srv\profiles\{lastname}" });
+        Start(settings);
         _ad.CreateUserAccount(School.Student(), _job);
+        var created = _ad.GetDirectoryEntry(School.Year9Dn);
+        created.InvokeSet("TerminalServicesProfilePath", @"\\srv\profiles\Smith");
+        created.CommitChanges();
         var student = School.Student(10);
         student.LastName = "Smith-Jones";
+        student.Username = "asmithjones";
 
         _ad.UpdateUserProperties(student, School.Year9Dn, _job);
 
@@ -79,6 +86,8 @@ public class DirectoryTests : IDisposable
         Assert.NotNull(moved);
         Assert.Equal("Smith-Jones", School.Attribute(moved, "sn"));
         Assert.Equal("Aroha Smith-Jones", School.Attribute(moved, "displayName"));
+        Assert.Equal("asmithjones", School.Attribute(moved, "sAMAccountName"));
+        Assert.Equal(@"\\srv\profiles\Smith-Jones", School.Attribute(moved, "TerminalServicesProfilePath"));
     }
 
     [Fact]

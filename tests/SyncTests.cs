@@ -52,6 +52,10 @@ public class SyncTests : IDisposable
         var leaver = new SyncData.User { UserType = SyncData.UserType.Student, SMSId = "3000", FirstName = "Cara", LastName = "Ngata", Username = "cngata", Password = "Pa55word!", YearLevel = 9, StartDate = DateTime.Today };
         ad.CreateUserAccount(mover, job);
         ad.CreateUserAccount(leaver, job);
+        ad.CreateGroups(new() { new() { Id = "10", FormattedName = "Year Ten", Type = "Year" } }, job);
+        var tenth = ad.GetDirectoryEntry("CN=Year Ten," + School.Groups);
+        tenth.Properties["info"].Value = "Year;10";
+        tenth.CommitChanges();
         mover.YearLevel = 10;
         mover.Password = leaver.Password = null;
         leaver.IsLeaver = true;
@@ -95,7 +99,7 @@ public class SyncTests : IDisposable
     public async Task Account_exceptions_and_exception_groups_are_left_alone()
     {
         var settings = SyncSettings();
-        settings.Students.AccountExceptions = new() { new() { Exception = "bjones" } };
+        settings.Students.AccountExceptions = new() { new() { Exception = "OU=Gone," + School.Students }, new() { Exception = "bjones" } };
         settings.Students.ADGroups.Groups.Add(new() { Type = UserObject.ADGroup.GroupType.ExceptionWildCard, Dn = "Staff*" });
         var processor = Start<ISyncProcessor>(settings);
         var ad = _app.Get<ADUtilities>();

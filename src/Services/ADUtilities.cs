@@ -671,7 +671,7 @@ public class ADUtilities
         try
         {
             // Connect to Base OU
-            PrincipalContext principalContext = GetPrincipalContext(userTypeBaseOU);
+            using PrincipalContext principalContext = GetPrincipalContext(userTypeBaseOU);
 #pragma warning disable CA1416 // Validate platform compatibility
 
             //Get AD User
@@ -701,7 +701,7 @@ public class ADUtilities
             }
 
             // Define User Principal Class for Searching
-            PrincipalSearcher userSearch = new PrincipalSearcher();
+            using PrincipalSearcher userSearch = new PrincipalSearcher();
             // Each fallback reuses the same searcher with a fresh query-by-example principal. Only
             // the property set on that principal narrows the search.
             userSearch.QueryFilter = userPrincipal;
@@ -1091,7 +1091,7 @@ public class ADUtilities
                             _logging.Log(Level.Debug, string.Format("  -{0}: truncated to: '{1}'", attribute, tempNew.Value.ToString()), syncJob.LogFile);
                         }
                         //Check if username has changed. This is reference with some later code
-                        if (tempCur != tempNew)
+                        if (tempCur?.Value != tempNew.Value)
                         {
                             // usernameChanged gates the folder-rename branches for homeDirectory,
                             // profilePath and the TerminalServices paths below.
@@ -1286,6 +1286,7 @@ public class ADUtilities
 
                                     // Rename Physical Folder
                                     bool impSucc = LogonUser(adminUsr, _settings.CurrentValue.ActiveDirectory.DomainName, adminPW, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out SafeAccessTokenHandle safeAccessTokenHandle);
+                                    using SafeAccessTokenHandle logonToken = safeAccessTokenHandle; // released when this block ends
                                     if (!impSucc)
                                     {
                                         int intError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -1438,6 +1439,7 @@ public class ADUtilities
                                     newPath = pathToUsername.Remove((pathToUsername.Length - thisADUsername.Length)) + user.Username.ToLower();
 
                                     bool impSucc = LogonUser(adminUsr, _settings.CurrentValue.ActiveDirectory.DomainName, adminPW, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out SafeAccessTokenHandle safeAccessTokenHandle);
+                                    using SafeAccessTokenHandle logonToken = safeAccessTokenHandle; // released when this block ends
                                     if (!impSucc)
                                     {
                                         int intError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -1592,6 +1594,7 @@ public class ADUtilities
 
                                     // Rename Physical Folder
                                     bool impSucc = LogonUser(adminUsr, _settings.CurrentValue.ActiveDirectory.DomainName, adminPW, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out SafeAccessTokenHandle safeAccessTokenHandle);
+                                    using SafeAccessTokenHandle logonToken = safeAccessTokenHandle; // released when this block ends
                                     if (!impSucc)
                                     {
                                         int intError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -1736,6 +1739,7 @@ public class ADUtilities
                                     newPath = pathToUsername.Remove((pathToUsername.Length - thisADUsername.Length)) + user.Username.ToLower();
 
                                     bool impSucc = LogonUser(adminUsr, _settings.CurrentValue.ActiveDirectory.DomainName, adminPW, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out SafeAccessTokenHandle safeAccessTokenHandle);
+                                    using SafeAccessTokenHandle logonToken = safeAccessTokenHandle; // released when this block ends
                                     if (!impSucc)
                                     {
                                         int intError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -1838,7 +1842,7 @@ public class ADUtilities
                                 }
                             }
                         }
-                        else if( !usernameChanged && !tempCur.Value.Equals(attribute.Value, StringComparison.OrdinalIgnoreCase))
+                        else if (!tempCur.Value.Equals(attribute.Value, StringComparison.OrdinalIgnoreCase))
                         {
                             _logging.Log(Level.Info, string.Format("  -Updating User property: TerminalServicesProfilePath |  {0}  =>  {1}", tempCur.Value, attribute.Value), syncJob.LogFile);
                             try
@@ -2256,10 +2260,10 @@ public class ADUtilities
 
     /// <summary>
     /// Returns the sAMAccountName of every object with objectClass=user under baseOU. Computer
-    /// objects also carry that class and are included. Returns null when the entry cannot be built.
-    /// With filterIgnore set, objects whose comment is "ignore" (trimmed, any case) are skipped. A
-    /// directory COM error during enumeration ends the loop silently and returns what was collected
-    /// so far.
+    /// objects also carry that class and are included. Returns null when the entry cannot be built
+    /// or bound. With filterIgnore set, objects whose comment is "ignore" (trimmed, any case) are
+    /// skipped. A directory COM error during enumeration ends the loop, is logged, and returns what
+    /// was collected so far.
     /// </summary>
     public List<string> GetUsersfromOU(string baseOU, System.DirectoryServices.SearchScope scope, SyncJob syncJob, bool filterIgnore = false)
     {
@@ -2273,7 +2277,15 @@ public class ADUtilities
         {
             return null;
         }
-        ouOU.RefreshCache();
+        try
+        {
+            ouOU.RefreshCache();
+        }
+        catch (Exception ex)
+        {
+            _logging.Log(Level.Error, string.Format("Failed to bind to OU {0}: {1}", baseOU, ex.Message), syncJob.LogFile);
+            return null;
+        }
 
         //Search From Base DirectoryEntry for User Objects
         DirectorySearcher entrySearch;
@@ -2337,9 +2349,9 @@ public class ADUtilities
 
 
         }
-        catch (DirectoryServicesCOMException)
+        catch (DirectoryServicesCOMException ex)
         {
-
+            _logging.Log(Level.Error, string.Format("Enumerating through user objects failed: {0}", ex.Message), syncJob.LogFile);
         }
         catch (Exception ex)
         {
@@ -2507,9 +2519,8 @@ public class ADUtilities
         }
         _logging.Log(Level.Debug, string.Format("User DN: {0}", userDN), syncJob.LogFile);
 
-        // Only an empty string stops here. A null from GetUserDN's exception paths carries on to
-        // FindByIdentity.
-        if (userDN == string.Empty)
+        // An empty string, or a null from GetUserDN's exception paths, stops here.
+        if (string.IsNullOrEmpty(userDN))
         {
             _logging.Log(Level.Warning, string.Format("Failed to get userDN. Exiting UpdateUserGroups Function."), syncJob.LogFile);
             return;
@@ -2724,13 +2735,15 @@ public class ADUtilities
                     acctGroupsCur = groups.Select(x => x.DistinguishedName).ToList();
                     _logging.Log(Level.Debug, string.Format("AD Groups Returned: {0}", acctGroupsCur.Count()), syncJob.LogFile);
                 }
-                catch (DirectoryServicesCOMException)
+                catch (DirectoryServicesCOMException ex)
                 {
-
+                    _logging.Log(Level.Error, string.Format("An Error Occurred While Generating List of AD Groups for User. Message: {0}", ex.Message), syncJob.LogFile);
+                    return;
                 }
                 catch (Exception ex)
                 {
                     _logging.Log(Level.Error, string.Format("An Error Occurred While Generating List of AD Groups for User. Message: {0}", ex.Message), syncJob.LogFile);
+                    return;
                 }
             }
             else
@@ -2804,9 +2817,9 @@ public class ADUtilities
                         if (de.Properties["managedBy"].Value != null)
                         {
                             existingManager = de.Properties["managedBy"].Value.ToString();
-                            de.Close();
                             _logging.Log(Level.Debug, string.Format("    -Current Manager: {0}", existingManager), syncJob.LogFile);
                         }
+                        de.Close();
                         _logging.Log(Level.Debug, string.Format("    -User DN: {0}", userDN), syncJob.LogFile);
                         // The manager is only rewritten when it differs from this user, ignoring
                         // case. With several staff in one managed group, the last one processed
@@ -3771,7 +3784,7 @@ public class ADUtilities
                     if (g.Dn.Contains("*"))
                     {
                         List<string> matchingGroups = GetGroupsSearch(g.Dn);
-                        findGroups.AddRange(matchingGroups);
+                        findGroups.AddRange(matchingGroups ?? new List<string>());
                     }
                     else
                     {

@@ -580,7 +580,7 @@ public class SyncProcessor : ISyncProcessor
                             {
                                 foreach (var group in _adGroups)
                                 {
-                                    string groupid = group.Info?.Replace(grouptype.ToUpper(), string.Empty);
+                                    string groupid = group.Info?.Replace(grouptype, string.Empty, StringComparison.OrdinalIgnoreCase);
                                     _logging.Log(Level.Debug, string.Format("      -Checking for groupid: {0}", groupid), syncJob.LogFile);
 
                                     // An AD group is removed only if it matches no sync data group
@@ -1588,7 +1588,7 @@ public class SyncProcessor : ISyncProcessor
                                                             _fileSecurity.SetOwner(_identUsers);
                                                             _fileSecurity.RemoveAccessRuleAll(new FileSystemAccessRule(account, FileSystemRights.FullControl, AccessControlType.Allow));
                                                             file.SetAccessControl(_fileSecurity);
-                                                            File.SetAttributes(file.DirectoryName, FileAttributes.Normal);
+                                                            File.SetAttributes(file.FullName, FileAttributes.Normal);
                                                         }
                                                     }
                                                 }

@@ -220,9 +220,11 @@ namespace System.DirectoryServices.AccountManagement
     /// Query by example: the values set on the template must match (case-insensitive, * as a wildcard; a value set
     /// to null or "" matches objects without that attribute), searched in the template's context.
     /// </summary>
-    public class PrincipalSearcher
+    public class PrincipalSearcher : IDisposable
     {
         public PrincipalSearcher() { }
+
+        public void Dispose() { }
 
         public PrincipalSearcher(Principal queryFilter) => QueryFilter = queryFilter;
 
