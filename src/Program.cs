@@ -55,6 +55,7 @@ internal class Program
         catch (Exception ex)
         {
             Console.WriteLine("Error loading configuration files: " + ex.Message);
+            Environment.Exit(1);
         }
 
         builder.Services.AddWindowsService();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace torveDex.Tests;
@@ -35,6 +36,7 @@ public class SchoolApiTests : IDisposable
     [Fact]
     public async Task Wonde_fetches_read_every_page()
     {
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH"); // another calendar: Wonde's dates stay as sent
         var wonde = (WondeApiService)_app.Get<IWondeApiService>();
 
         Assert.Equal("123", (await wonde.GetSchool(_job)).Data.EstablishmentNumber);

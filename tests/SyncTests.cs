@@ -165,17 +165,21 @@ public class SyncTests : IDisposable
     [Fact]
     public void A_new_user_is_pre_staged_in_Google_Workspace()
     {
+        File.Delete(Path.Combine(AppFactory.BaseDir, "google.json"));
+        File.Delete(Path.Combine(AppFactory.BaseDir, "google-users.json"));
+        var settings = SyncSettings();
+        settings.GoogleAPI.APIUser = "admin@school.local";
+        settings.Students.NewAccounts.PreStageGoogle = true;
+        Start<Utilities>(settings);
+        // Without its credentials file the service cannot be made, and it can once the file is there.
+        Assert.ThrowsAny<Exception>(() => _app.Get<GoogleService>());
         using var rsa = RSA.Create(2048);
         File.WriteAllText(Path.Combine(AppFactory.BaseDir, "google.json"), JsonSerializer.Serialize(new Dictionary<string, string>
         {
             ["type"] = "service_account", ["project_id"] = "school", ["private_key_id"] = "1", ["private_key"] = rsa.ExportPkcs8PrivateKeyPem(),
             ["client_email"] = "sync@school.iam.gserviceaccount.com", ["client_id"] = "1", ["token_uri"] = "https://oauth2.googleapis.com/token"
         }));
-        File.Delete(Path.Combine(AppFactory.BaseDir, "google-users.json"));
-        var settings = SyncSettings();
-        settings.GoogleAPI.APIUser = "admin@school.local";
-        settings.Students.NewAccounts.PreStageGoogle = true;
-        var ad = Start<ADUtilities>(settings);
+        var ad = _app.Get<ADUtilities>();
 
         ad.CreateUserAccount(School.Student(), _app.Get<Utilities>().GenerateSyncJob("FULL"));
 

@@ -375,7 +375,7 @@ namespace torveDex.Data
 
             public override int GetHashCode()
             {
-                return base.GetHashCode();
+                return HashCode.Combine(Attribute, Value);
             }
 
             public override string ToString()
@@ -531,7 +531,7 @@ namespace torveDex.Data
             {
                 //Looks for a matching OU by account type.
                 OUEntry result = userSettings.OUs.Find(delegate (OUEntry x)
-                { return x.Type.Equals(ou, StringComparison.OrdinalIgnoreCase); });
+                { return string.Equals(x.Type, ou, StringComparison.OrdinalIgnoreCase); });
                 return result != null ? result.DN : String.Empty;
             }
 

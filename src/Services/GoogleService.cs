@@ -68,10 +68,7 @@ namespace torveDex.Services
         public static string authfile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "google.json");
         public static string[] scopes = new string[] { Scope.AdminDirectoryUser };
         private static string apiUser = string.Empty;
-        public static GoogleCredential credential = GoogleCredential.FromFile(authfile).CreateScoped(scopes).CreateWithUser(apiUser);
-        public static DirectoryService service = new DirectoryService(new BaseClientService.Initializer
-        {
-            HttpClientInitializer = credential,
-        });
+        public static GoogleCredential credential;
+        public static DirectoryService service;
     }
 }

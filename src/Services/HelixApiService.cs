@@ -960,7 +960,7 @@ public class HelixApiService : IHelixApiService, IDisposable
         var formatUsingName = group.GroupName;
 
         // Format the name (remove invalid characters, double spaces, etc)
-        string groupName, pattern = "[\"[:;.|=+*?<>/\\,]";
+        string groupName, pattern = "[\"[:;.|=+*?<>/\\\\,]";
         // The character class strips " [ : ; . | = + * ? < > / \ and , from the trimmed name
         // before any spacing is collapsed. For example "10A: Maths." becomes "10A Maths".
         Regex regex = new Regex(pattern);

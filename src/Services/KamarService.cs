@@ -887,7 +887,7 @@ namespace torveDex.Services
             }
 
             //Remove illegal characters from group name and trim white space
-            Regex rgx = new Regex(@"[""[:;.|=+*?<>/\,]");
+            Regex rgx = new Regex(@"[""[:;.|=+*?<>/\\,]");
             FormattedGroupName = rgx.Replace(GroupName.Trim(), string.Empty);
 
             FormattedGroupName = FormattedGroupName.Replace("   ", " ");

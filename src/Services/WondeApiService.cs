@@ -1333,10 +1333,10 @@ namespace torveDex.Services
                     }
                     _logging.Log(Level.Debug, $"  -DOB:                {newStaf.DateOfBirth?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
 
-                    // Staff usernames use the same three modes as students: Active Directory
+                    // Staff usernames follow the staff setting, in the same three modes as students: Active Directory
                     // username first, the local part of the email, or a format. In Formatted mode
                     // the staff format is used.
-                    if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.DataSource)
+                    if (_settings.CurrentValue.Staff.UsernameHandler == Settings.UserObject.UsernameHandling.DataSource)
                     {
                         if (stf.Identifiers?.Data?.ActiveDirectoryUsername is not null)
                         {
@@ -1348,7 +1348,7 @@ namespace torveDex.Services
                         }
                         _logging.Log(Level.Debug, $"  -Username:           {newStaf.Username}", syncJob.LogFile);
                     }
-                    else if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.EmailDerived)
+                    else if (_settings.CurrentValue.Staff.UsernameHandler == Settings.UserObject.UsernameHandling.EmailDerived)
                     {
                         if (!string.IsNullOrEmpty(newStaf.Email))
                         {
@@ -1368,7 +1368,7 @@ namespace torveDex.Services
                             _logging.Log(Level.Warning, $"Email address is empty, cannot determine username.", syncJob.LogFile);
                         }
                     }
-                    else if (_settings.CurrentValue.Students.UsernameHandler == Settings.UserObject.UsernameHandling.Formatted)
+                    else if (_settings.CurrentValue.Staff.UsernameHandler == Settings.UserObject.UsernameHandling.Formatted)
                     {
                         if (!string.IsNullOrEmpty(_settings.CurrentValue.Staff.UsernameFormat))
                         {
@@ -1548,7 +1548,7 @@ namespace torveDex.Services
             // Removes the characters listed inside the brackets from the trimmed name, so "Year
             // 7/8: Maths" becomes "Year 78 Maths". Inside a .NET character class, "[:;" is read as
             // literal characters, not a POSIX class.
-            Regex rgx = new Regex("[\"[:;.|=+*?<>/\\,]");
+            Regex rgx = new Regex("[\"[:;.|=+*?<>/\\\\,]");
             string groupnameCohereced = rgx.Replace(groupname.Trim(), String.Empty);
             // Runs of three spaces are collapsed first, then pairs. Four spaces end up as one.
             // Five spaces end up as two, because each Replace makes only a single pass.

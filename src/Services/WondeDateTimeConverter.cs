@@ -20,15 +20,15 @@ namespace torveDex.Services
 
         public override void Write(Utf8JsonWriter writer, DateTime date, JsonSerializerOptions options)
         {
-            // Uses the current culture, since no format provider is passed.
-            writer.WriteStringValue(date.ToString(Format));
+            // The invariant culture keeps the fixed separators and Gregorian year whatever the process culture.
+            writer.WriteStringValue(date.ToString(Format, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            // Throws FormatException when the text does not match the format exactly; a null
-            // culture means the current culture.
-            return DateTime.ParseExact(reader.GetString(), Format, null);
+            // Throws FormatException when the text does not match the format exactly; read with the
+            // invariant culture, as it is written.
+            return DateTime.ParseExact(reader.GetString(), Format, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }
