@@ -1,5 +1,0 @@
-namespace torveDex.Components.Pages;
-
-public partial class General
-{
-}
