@@ -1,6 +1,5 @@
-#pragma warning disable
-
 using MailKit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Options;
 using Radzen;
 using System.Data;
@@ -12,43 +11,40 @@ using torveDex.Services;
 
 namespace torveDex.Components.Pages;
 
-public partial class General : Microsoft.AspNetCore.Components.ComponentBase
-
+public partial class General
 {
-#pragma warning disable CS8618
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private DialogService DialogService { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private Radzen.NotificationService NotificationService { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private EmailService _emailservice { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private AppLicence _licence { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private Utilities _Utilities { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private ADUtilities _adUtilities { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private ISyncJobMonitor _syncjobmonitor { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private IWondeApiService _wondeapiservice { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private IHelixApiService _edgeapiservice { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private ISettingsService _settingsservice { get; set; }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private IOptionsMonitor<torveDex.Data.Settings> _settings { get; set; }
-#pragma warning restore CS8618
     DateTime? testValue = DateTime.Now;
     DateTime? syncTime = DateTime.Now;
 

@@ -1,16 +1,18 @@
-using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 
 namespace torveDex.Components.Pages;
 
 /// <summary>
 /// Placeholder page that requires an authenticated user.
 /// </summary>
-[Microsoft.AspNetCore.Authorization.Authorize]
-[Microsoft.AspNetCore.Components.Route("/Test")]
-public class Test : Microsoft.AspNetCore.Components.ComponentBase
+[Authorize]
+[Route("/Test")]
+public class Test : ComponentBase
 {
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.AddMarkupContent(0, "<h3>Test</h3>");
+        builder.AddMarkupContent(0, "<h3>Test</h3>");
     }
 }
