@@ -1250,7 +1250,7 @@ public class ADUtilities
 
                 // A folder rename is only attempted when this value contains "{username}" and
                 // usernameChanged is set. Otherwise only the attribute value is updated.
-                bool tempFlag = !string.IsNullOrEmpty(attribute.Value) && attribute.Value.Contains("{username}");
+                bool pathHasUsername = !string.IsNullOrEmpty(attribute.Value) && attribute.Value.Contains("{username}");
 
                 //GET ADMIN USER AND PW FOR IMPERSONATION 
                 string adminUsr = _utilities.DecryptString(_settings.CurrentValue.ActiveDirectory.Username);
@@ -1261,7 +1261,7 @@ public class ADUtilities
                     _logging.Log(Level.Debug, string.Format("Checking homeDirectory..."), syncJob.LogFile);
                     try
                     {
-                        if (usernameChanged && tempFlag)
+                        if (usernameChanged && pathHasUsername)
                         {
                             _logging.Log(Level.Debug, string.Format("Username was changed and homeDirectory contains {username} field."), syncJob.LogFile);
                             if (!tempCur.Value.Equals(attribute.Value, StringComparison.OrdinalIgnoreCase))
@@ -1422,7 +1422,7 @@ public class ADUtilities
                 {
                     try
                     {
-                        if (usernameChanged && tempFlag)
+                        if (usernameChanged && pathHasUsername)
                         {
                             _logging.Log(Level.Debug, string.Format("Username was changed and profilePath contains {username} field."), syncJob.LogFile);
                             if (!tempCur.Value.Equals(attribute.Value, StringComparison.OrdinalIgnoreCase))
@@ -1483,32 +1483,32 @@ public class ADUtilities
                                         WindowsIdentity.RunImpersonated(safeAccessTokenHandle, () => {
 
                                             List<string> suffixes = new List<string>() { ".V2", ".V3", ".V4", ".V5", ".V6", ".V7", ".V8" };
-                                            foreach (string je in suffixes)
+                                            foreach (string suffix in suffixes)
                                             {
-                                                if (System.IO.Directory.Exists(pathToUsername + je) && System.IO.Directory.Exists(newPath + je))
+                                                if (System.IO.Directory.Exists(pathToUsername + suffix) && System.IO.Directory.Exists(newPath + suffix))
                                                 {
                                                     _logging.Log(Level.Warning, "Cannot rename users Profile Path (to username) as the resulting new path already exists.", syncJob.LogFile);
-                                                    _logging.Log(Level.Warning, string.Format("Current Path: {0}", pathToUsername + je), syncJob.LogFile);
-                                                    _logging.Log(Level.Warning, string.Format("New Path:     {0}", newPath + je), syncJob.LogFile);
+                                                    _logging.Log(Level.Warning, string.Format("Current Path: {0}", pathToUsername + suffix), syncJob.LogFile);
+                                                    _logging.Log(Level.Warning, string.Format("New Path:     {0}", newPath + suffix), syncJob.LogFile);
                                                 }
-                                                else if (System.IO.Directory.Exists(pathToUsername + je) && !System.IO.Directory.Exists(newPath + je))
+                                                else if (System.IO.Directory.Exists(pathToUsername + suffix) && !System.IO.Directory.Exists(newPath + suffix))
                                                 {
-                                                    _logging.Log(Level.Info, string.Format("  -Renaming Current Path: {0}", (pathToUsername + je)), syncJob.LogFile);
-                                                    _logging.Log(Level.Info, string.Format("                New Path: {0}", (newPath + je)), syncJob.LogFile);
+                                                    _logging.Log(Level.Info, string.Format("  -Renaming Current Path: {0}", (pathToUsername + suffix)), syncJob.LogFile);
+                                                    _logging.Log(Level.Info, string.Format("                New Path: {0}", (newPath + suffix)), syncJob.LogFile);
                                                     try
                                                     {
                                                         if (!_settings.CurrentValue.Service.AuditMode)
                                                         {
-                                                            System.IO.Directory.Move(pathToUsername + je, newPath + je);
+                                                            System.IO.Directory.Move(pathToUsername + suffix, newPath + suffix);
                                                         }
                                                     }
                                                     catch (Exception ex)
                                                     {
                                                         _logging.Log(Level.Error, string.Format("An Error Occurred While Renaming Path. Message: {0}", ex.Message), syncJob.LogFile);
                                                     }
-                                                    if (System.IO.Directory.Exists(newPath + je))
+                                                    if (System.IO.Directory.Exists(newPath + suffix))
                                                     {
-                                                        _logging.Log(Level.Info, string.Format("  -Profile Path '{0}' renamed successfully.", je), syncJob.LogFile);
+                                                        _logging.Log(Level.Info, string.Format("  -Profile Path '{0}' renamed successfully.", suffix), syncJob.LogFile);
                                                     }
                                                 }
                                             }
@@ -1576,7 +1576,7 @@ public class ADUtilities
                 {
                     try
                     {
-                        if (usernameChanged && tempFlag)
+                        if (usernameChanged && pathHasUsername)
                         {
                             _logging.Log(Level.Debug, string.Format("Username was changed and TerminalServicesHomeDirectory contains {username} field."), syncJob.LogFile);
                             if (!tempCur.Value.Equals(attribute.Value, StringComparison.OrdinalIgnoreCase))
@@ -1722,7 +1722,7 @@ public class ADUtilities
                 {
                     try
                     {
-                        if (usernameChanged && tempFlag)
+                        if (usernameChanged && pathHasUsername)
                         {
                             _logging.Log(Level.Debug, string.Format("Username was changed and TerminalServicesProfilePath contains {username} field."), syncJob.LogFile);
                             if (!tempCur.Value.Equals(attribute.Value, StringComparison.OrdinalIgnoreCase))
@@ -1783,32 +1783,32 @@ public class ADUtilities
                                         WindowsIdentity.RunImpersonated(safeAccessTokenHandle, () => {
 
                                             List<string> suffixes = new List<string>() { ".V2", ".V3", ".V4", ".V5", ".V6", ".V7", ".V8" };
-                                            foreach (string je in suffixes)
+                                            foreach (string suffix in suffixes)
                                             {
-                                                if (System.IO.Directory.Exists(pathToUsername + je) && System.IO.Directory.Exists(newPath + je))
+                                                if (System.IO.Directory.Exists(pathToUsername + suffix) && System.IO.Directory.Exists(newPath + suffix))
                                                 {
                                                     _logging.Log(Level.Warning, "Cannot rename users TS Profile Path (to username) as the resulting new path already exists.", syncJob.LogFile);
-                                                    _logging.Log(Level.Warning, string.Format("Current Path: {0}", pathToUsername + je), syncJob.LogFile);
-                                                    _logging.Log(Level.Warning, string.Format("New Path:     {0}", newPath + je), syncJob.LogFile);
+                                                    _logging.Log(Level.Warning, string.Format("Current Path: {0}", pathToUsername + suffix), syncJob.LogFile);
+                                                    _logging.Log(Level.Warning, string.Format("New Path:     {0}", newPath + suffix), syncJob.LogFile);
                                                 }
-                                                else if (System.IO.Directory.Exists(pathToUsername + je) && !System.IO.Directory.Exists(newPath + je))
+                                                else if (System.IO.Directory.Exists(pathToUsername + suffix) && !System.IO.Directory.Exists(newPath + suffix))
                                                 {
-                                                    _logging.Log(Level.Info, string.Format("  -Renaming Current Path: {0}", (pathToUsername + je)), syncJob.LogFile);
-                                                    _logging.Log(Level.Info, string.Format("                New Path: {0}", (newPath + je)), syncJob.LogFile);
+                                                    _logging.Log(Level.Info, string.Format("  -Renaming Current Path: {0}", (pathToUsername + suffix)), syncJob.LogFile);
+                                                    _logging.Log(Level.Info, string.Format("                New Path: {0}", (newPath + suffix)), syncJob.LogFile);
                                                     try
                                                     {
                                                         if (!_settings.CurrentValue.Service.AuditMode)
                                                         {
-                                                            System.IO.Directory.Move(pathToUsername + je, newPath + je);
+                                                            System.IO.Directory.Move(pathToUsername + suffix, newPath + suffix);
                                                         }
                                                     }
                                                     catch (Exception ex)
                                                     {
                                                         _logging.Log(Level.Error, string.Format("An Error Occurred While Renaming Path. Message: {0}", ex.Message), syncJob.LogFile);
                                                     }
-                                                    if (System.IO.Directory.Exists(newPath + je))
+                                                    if (System.IO.Directory.Exists(newPath + suffix))
                                                     {
-                                                        _logging.Log(Level.Info, string.Format("  -TS Profile Path '{0}' renamed successfully.", je), syncJob.LogFile);
+                                                        _logging.Log(Level.Info, string.Format("  -TS Profile Path '{0}' renamed successfully.", suffix), syncJob.LogFile);
                                                     }
                                                 }
                                             }
@@ -1978,10 +1978,10 @@ public class ADUtilities
             #region OU CHECK
 
             _logging.Log(Level.Debug, string.Format("OU Check point 1"), syncJob.LogFile);
-            string oldOU = string.Empty;
+            string yearOUType = string.Empty;
             string newOU = string.Empty;
             string feedPAOU = string.Empty;
-            bool t = false;
+            bool userMoved = false;
             try
             {
                 feedPAOU = GetUserOU(userDN, syncJob);
@@ -1990,8 +1990,8 @@ public class ADUtilities
                 {
                     // Students are placed by year level. Example: YearLevel 9 gives the key "Year
                     // 9", looked up in the student OU settings.
-                    oldOU = "Year " + user.YearLevel.ToString();
-                    newOU = _settings.CurrentValue.Students.GetOU(oldOU);
+                    yearOUType = "Year " + user.YearLevel.ToString();
+                    newOU = _settings.CurrentValue.Students.GetOU(yearOUType);
 
                 }
                 else if (user.UserType == UserType.Staff)
@@ -2036,7 +2036,7 @@ public class ADUtilities
                 {
                     try
                     {
-                        using (DirectoryEntry desendantOU = GetDirectoryEntry(newOU))
+                        using (DirectoryEntry newOUEntry = GetDirectoryEntry(newOU))
                         {
 
                             //Check if we are moving user from Leavers and enable their account
@@ -2053,7 +2053,7 @@ public class ADUtilities
                             //Move User Object
                             _logging.Log(Level.Debug, string.Format("OU Check point 3 - Moving object to different OU"), syncJob.LogFile);
                             // When the computed OU already equals the current one, no move happens
-                            // and t stays false.
+                            // and userMoved stays false.
                             if (!feedPAOU.Equals(newOU, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 _logging.Log(Level.Info, string.Format("  -Moving User Account to correct OU: {0}  =>  {1}", feedPAOU, newOU), syncJob.LogFile);
@@ -2068,20 +2068,20 @@ public class ADUtilities
                                             thisADUser.CommitChanges();
                                         }
                                         //Move User Account
-                                        thisADUser.MoveTo(desendantOU);
+                                        thisADUser.MoveTo(newOUEntry);
                                         thisADUser.CommitChanges();
-                                        t = true;
+                                        userMoved = true;
                                     }
                                 }
                                 catch (UnauthorizedAccessException)
                                 {
                                     _logging.Log(Level.Error, string.Format("Access Denied moving user account."), syncJob.LogFile);
-                                    t = false;
+                                    userMoved = false;
                                 }
                                 catch (Exception ex)
                                 {
                                     _logging.Log(Level.Error, string.Format("An Error Occurred While Moving User Object. Message: {0}", ex.Message), syncJob.LogFile);
-                                    t = false;
+                                    userMoved = false;
                                 }
                             }
 
@@ -2090,7 +2090,7 @@ public class ADUtilities
                     catch (Exception ex)
                     {
                         _logging.Log(Level.Error, string.Format("An Error Occurred While Connecting to OU. Message: {0}", ex.Message), syncJob.LogFile);
-                        t = false;
+                        userMoved = false;
                     }
                 }
                 else
@@ -2133,7 +2133,7 @@ public class ADUtilities
             }
 
             //Sleep after moving user
-            if (t)
+            if (userMoved)
             {
                 Thread.Sleep(5000);
             }
@@ -3373,8 +3373,7 @@ public class ADUtilities
         if (string.IsNullOrEmpty(thisADUName) || string.IsNullOrEmpty(thisADPword))
         {
             _logging.Log(Level.Error, string.Format("AD Username or Password is not set in the settings. Cannot continue checking AD connection."));
-            string retVal = "Username or Password is not set.";
-            return retVal;
+            return "Username or Password is not set.";
         }
 
         PrincipalContext principalContext = GetPrincipalContext();
@@ -3389,8 +3388,7 @@ public class ADUtilities
             catch (Exception ex)
             {
                 _logging.Log(Level.Error, string.Format("An error occurred while trying to find user in AD. Message: {0}", ex.Message));
-                string retVal = "Username or Password is incorrect.";
-                return retVal;
+                return "Username or Password is incorrect.";
             }
 
             
@@ -3410,34 +3408,29 @@ public class ADUtilities
                     else
                     {
                         _logging.Log(Level.Warning, string.Format("User does not belong to the Domain Admins group. This is required in order for solvoRia to successfully manage AD user and group objects."));
-                        string retVal = "User does not belong to the Domain Admins group.";
-                        return retVal;
+                        return "User does not belong to the Domain Admins group.";
                     }
 
                 }
                 catch (DirectoryServicesCOMException)
                 {
-                    string retVal = "Unknown error has occurred. Please try again.";
-                    return retVal;
+                    return "Unknown error has occurred. Please try again.";
                 }
                 catch (Exception ex)
                 {
                     _logging.Log(Level.Error, string.Format("An Error Occurred While Generating List of AD Groups for User. Message: {0}", ex.Message));
-                    string retVal = "Exception error: " + ex.Message;
-                    return retVal;
+                    return "Exception error: " + ex.Message;
                 }
             }
             else
             {
                 _logging.Log(Level.Error, string.Format("Failed to obtain userPrincipal object."));
-                string retVal = "Failed to find user object in AD.";
-                return  retVal;
+                return "Failed to find user object in AD.";
             }
         }
         else
         {
-            string retVal = "Connection to AD failed. Please check daily log file.";
-            returnString = retVal;
+            returnString = "Connection to AD failed. Please check daily log file.";
         }
         return returnString;
     }
