@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
@@ -5,10 +6,9 @@ using Radzen.Blazor;
 
 using torveDex.Services;
 
-using static System.IO.File;
 namespace torveDex.Components.Pages
 {
-    [Microsoft.AspNetCore.Authorization.Authorize]
+    [Authorize]
     public partial class Dashboard : ComponentBase
     {
 
