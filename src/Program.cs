@@ -164,14 +164,14 @@ internal class Program
 
             var configVersion = configuration.GetSection("Config:Version").Value;
             // ToString(3) below requires that the assembly version has at least three components.
-            var assemblyInfo = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
+            var assemblyVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
             // This fallback is used when Config:Version is missing, empty or fails to parse.
             // Because 3.0.8 is below both thresholds, an unversioned settings file goes through
             // every migration.
-            var defaultVersion = new Version(3, 0, 8);
+            var configuredVersion = new Version(3, 0, 8);
             Console.WriteLine("config version: " + configVersion);
 
-            syncLogService.Log(Level.Info, string.Format("solvoRia {0} service has started successfully.", assemblyInfo.ToString(3)));
+            syncLogService.Log(Level.Info, string.Format("solvoRia {0} service has started successfully.", assemblyVersion.ToString(3)));
             syncLogService.Log(Level.Info, string.Format("solvoRia config version: {0}", configVersion));
 
             if (!string.IsNullOrEmpty(configVersion))
@@ -180,21 +180,21 @@ internal class Program
                 {
                     // A malformed value such as "3.x" throws here. The exception is caught, so the
                     // fallback version stays in effect and startup continues.
-                    defaultVersion = Version.Parse(configVersion);
-                    Console.WriteLine("parsed version: " + defaultVersion.ToString());
+                    configuredVersion = Version.Parse(configVersion);
+                    Console.WriteLine("parsed version: " + configuredVersion.ToString());
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error parsing version: " + ex.Message);
                 }
             }
-            Console.WriteLine("final version: " + defaultVersion.ToString());
-            // Check if the default version is less than 3.0.9
+            Console.WriteLine("final version: " + configuredVersion.ToString());
+            // Check if the configured version is less than 3.0.9
             var versionToCheck = new Version(3, 0, 9);
             // The migrations are cumulative and run in ascending order: a config older than 3.0.9
             // gets the 3.0.9 update and then the 3.1.1 update below. For example, "3.0.5" runs
             // both, "3.1.0" runs only the second, and "3.1.1" or later runs neither.
-            if (defaultVersion < versionToCheck)
+            if (configuredVersion < versionToCheck)
             {
                 // Update settings
                 settings.UpdateSettings(versionToCheck);
@@ -203,9 +203,9 @@ internal class Program
                 notificationService.AddNotification("3.0.9", "solvoRia has been put into Audit Mode. Please check the Students and Staff AD Groups configuration; that the 'Group Type' and 'AD Group Distinguished Name' entries match what you expect.", "Version 3.0.9 adds 'Year 0' to the Group Types changing the index of the Group Type list. Upon first startup of this version these indexes get updated and need to be checked. A backup of your settings.json file prior to this should be located in the application directory.");
             }
 
-            // Check if the default version is less than 3.1.1
+            // Check if the configured version is less than 3.1.1
             var versionToCheck2 = new Version(3, 1, 1);
-            if (defaultVersion < versionToCheck2)
+            if (configuredVersion < versionToCheck2)
             {
                 // Update settings
                 settings.UpdateSettings(versionToCheck2);

@@ -74,8 +74,7 @@ public class HelixApiService : IHelixApiService, IDisposable
 
         if (_settings.CurrentValue.Service.Helix.TokenExpires != null)
         {
-            DateTime expiry = new DateTime();
-            expiry = _settings.CurrentValue.Service.Helix.TokenExpires.Value;
+            DateTime expiry = _settings.CurrentValue.Service.Helix.TokenExpires.Value;
             expiry = expiry.AddDays(-5);
 
             if (DateTime.Now >= expiry)

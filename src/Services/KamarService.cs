@@ -1065,8 +1065,7 @@ namespace torveDex.Services
         {
             try
             {
-                var convertedDateTime = DateTime.ParseExact(datetime, "yyyyMMddHHmmss", null);
-                return convertedDateTime;
+                return DateTime.ParseExact(datetime, "yyyyMMddHHmmss", null);
             }
             catch
             {
@@ -1078,8 +1077,7 @@ namespace torveDex.Services
         {
             try
             {
-                var convertedDate = DateTime.ParseExact(date, "yyyyMMdd", null);
-                return convertedDate;
+                return DateTime.ParseExact(date, "yyyyMMdd", null);
             }
             catch
             {

@@ -16,7 +16,7 @@ namespace torveDex.Services
     /// <summary>
     /// Pulls school, student, pre-admission, staff, group and class records from the Wonde API and
     /// checks the school against the licence. It turns the records into SyncData users and groups,
-    /// then passes them to the sync processor. The per-request methods read _woneId, which
+    /// then passes them to the sync processor. The per-request methods read _wondeId, which
     /// RunSyncAsync sets, so they need RunSyncAsync to have chosen a school first.
     /// </summary>
     public class WondeApiService : IWondeApiService
@@ -33,7 +33,7 @@ namespace torveDex.Services
         /// The Wonde school id used in every request path. It stays empty until RunSyncAsync fills
         /// it from the licence or from settings.
         /// </summary>
-        private string _woneId = string.Empty;
+        private string _wondeId = string.Empty;
 
         public WondeApiService(IOptionsMonitor<Settings> settings,
             ISettingsService settingsService,
@@ -101,7 +101,7 @@ namespace torveDex.Services
         /// <returns></returns>
         public async Task<WondeData.School?> GetSchool(SyncJob syncJob)
         {
-            var url = $"/v1.0/schools/{_woneId}";
+            var url = $"/v1.0/schools/{_wondeId}";
 
             _logging.Log(Level.Debug, $"Calling Wonde API to get School", syncJob.LogFile);
             _logging.Log(Level.Debug, $"URL: {client.BaseAddress}{url}", syncJob.LogFile);
@@ -139,14 +139,13 @@ namespace torveDex.Services
                     _logging.Log(Level.Error, $"Response Code:           {response.StatusCode}", syncJob.LogFile);
                     _logging.Log(Level.Error, $"Response Message:        {response.ReasonPhrase}", syncJob.LogFile);
 
-                    var tmpError = new WondeError();
                     // The error body is parsed with default options. Error and Error_Description
                     // only fill when the JSON property names match those member names exactly.
-                    tmpError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
-                    if ((tmpError.Error is not null) || (tmpError.Error_Description is not null))
+                    var wondeError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
+                    if ((wondeError.Error is not null) || (wondeError.Error_Description is not null))
                     {
-                        _logging.Log(Level.Error, $"Wonde Error:             {tmpError.Error}", syncJob.LogFile);
-                        _logging.Log(Level.Error, $"Wonde Error Description: {tmpError.Error_Description}", syncJob.LogFile);
+                        _logging.Log(Level.Error, $"Wonde Error:             {wondeError.Error}", syncJob.LogFile);
+                        _logging.Log(Level.Error, $"Wonde Error Description: {wondeError.Error_Description}", syncJob.LogFile);
                     }
                     // Returning null here makes RunSyncAsync abandon the whole sync, because the
                     // licence cannot be checked without the school record.
@@ -178,7 +177,7 @@ namespace torveDex.Services
             // classes, contacts, year and house in the same response. The per-student processing
             // in RunSyncAsync reads all of these, so dropping one leaves the matching fields
             // empty.
-            var url = $"/v1.0/schools/{_woneId}/students?per_page=100&include=extended_details,identifiers,education_details,groups,classes,contact_details,year,house";
+            var url = $"/v1.0/schools/{_wondeId}/students?per_page=100&include=extended_details,identifiers,education_details,groups,classes,contact_details,year,house";
             var pagedresult = new WondeData.Students
             {
                 Data = new List<WondeData.StudentObject>(),
@@ -258,12 +257,11 @@ namespace torveDex.Services
                         _logging.Log(Level.Error, $"Response Code:           {response.StatusCode}", syncJob.LogFile);
                         _logging.Log(Level.Error, $"Response Message:        {response.ReasonPhrase}", syncJob.LogFile);
 
-                        var tmpError = new WondeError();
-                        tmpError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
-                        if ((tmpError.Error is not null) || (tmpError.Error_Description is not null))
+                        var wondeError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
+                        if ((wondeError.Error is not null) || (wondeError.Error_Description is not null))
                         {
-                            _logging.Log(Level.Error, $"Wonde Error:             {tmpError.Error}", syncJob.LogFile);
-                            _logging.Log(Level.Error, $"Wonde Error Description: {tmpError.Error_Description}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error:             {wondeError.Error}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error Description: {wondeError.Error_Description}", syncJob.LogFile);
                         }
                         // A failure on any page throws away the pages already fetched and returns
                         // null, so the caller never gets a partial list.
@@ -294,7 +292,7 @@ namespace torveDex.Services
             // Pre-admission students are fetched in pages of 50 with a smaller include set. They
             // have no identifiers, classes, year or house, so those fields stay unset for these
             // students.
-            var url = $"/v1.0/schools/{_woneId}/students-pre-admission?per_page=50&include=education_details,groups,contact_details";
+            var url = $"/v1.0/schools/{_wondeId}/students-pre-admission?per_page=50&include=education_details,groups,contact_details";
             var pagedresult = new WondeData.Students
             {
                 Data = new List<WondeData.StudentObject>(),
@@ -368,12 +366,11 @@ namespace torveDex.Services
                         _logging.Log(Level.Error, $"Response Code:           {response.StatusCode}", syncJob.LogFile);
                         _logging.Log(Level.Error, $"Response Message:        {response.ReasonPhrase}", syncJob.LogFile);
 
-                        var tmpError = new WondeError();
-                        tmpError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
-                        if ((tmpError.Error is not null) || (tmpError.Error_Description is not null))
+                        var wondeError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
+                        if ((wondeError.Error is not null) || (wondeError.Error_Description is not null))
                         {
-                            _logging.Log(Level.Error, $"Wonde Error:             {tmpError.Error}", syncJob.LogFile);
-                            _logging.Log(Level.Error, $"Wonde Error Description: {tmpError.Error_Description}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error:             {wondeError.Error}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error Description: {wondeError.Error_Description}", syncJob.LogFile);
                         }
                         return null;
                     }
@@ -402,7 +399,7 @@ namespace torveDex.Services
             // Employees are requested with identifiers, employment details, groups, classes and
             // contacts. Staff processing reads the start and end dates, the MIS id, usernames and
             // group membership from these.
-            var url = $"/v1.0/schools/{_woneId}/employees?per_page=100&include=identifiers,employment_details,groups,classes,contact_details";
+            var url = $"/v1.0/schools/{_wondeId}/employees?per_page=100&include=identifiers,employment_details,groups,classes,contact_details";
             var pagedresult = new WondeData.Staff
             {
                 Data = new List<WondeData.EmployeeObject>(),
@@ -479,12 +476,11 @@ namespace torveDex.Services
                         _logging.Log(Level.Error, $"Response Code:           {response.StatusCode}", syncJob.LogFile);
                         _logging.Log(Level.Error, $"Response Message:        {response.ReasonPhrase}", syncJob.LogFile);
 
-                        var tmpError = new WondeError();
-                        tmpError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
-                        if ((tmpError.Error is not null) || (tmpError.Error_Description is not null))
+                        var wondeError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
+                        if ((wondeError.Error is not null) || (wondeError.Error_Description is not null))
                         {
-                            _logging.Log(Level.Error, $"Wonde Error:             {tmpError.Error}", syncJob.LogFile);
-                            _logging.Log(Level.Error, $"Wonde Error Description: {tmpError.Error_Description}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error:             {wondeError.Error}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error Description: {wondeError.Error_Description}", syncJob.LogFile);
                         }
                         return null;
                     }
@@ -512,7 +508,7 @@ namespace torveDex.Services
         {
             // Groups and classes are fetched without includes. Only their own id, type, name and
             // description are used in FormatGroup.
-            var url = $"/v1.0/schools/{_woneId}/groups?per_page=100";
+            var url = $"/v1.0/schools/{_wondeId}/groups?per_page=100";
             var pagedresult = new WondeData.Groups
             {
                 Data = new List<WondeData.GroupObject>(),
@@ -589,12 +585,11 @@ namespace torveDex.Services
                         _logging.Log(Level.Error, $"Response Code:           {response.StatusCode}", syncJob.LogFile);
                         _logging.Log(Level.Error, $"Response Message:        {response.ReasonPhrase}", syncJob.LogFile);
 
-                        var tmpError = new WondeError();
-                        tmpError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
-                        if ((tmpError.Error is not null) || (tmpError.Error_Description is not null))
+                        var wondeError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
+                        if ((wondeError.Error is not null) || (wondeError.Error_Description is not null))
                         {
-                            _logging.Log(Level.Error, $"Wonde Error:             {tmpError.Error}", syncJob.LogFile);
-                            _logging.Log(Level.Error, $"Wonde Error Description: {tmpError.Error_Description}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error:             {wondeError.Error}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error Description: {wondeError.Error_Description}", syncJob.LogFile);
                         }
                         return null;
                     }
@@ -620,7 +615,7 @@ namespace torveDex.Services
         /// <returns></returns>
         public async Task<WondeData.Classes?> GetClasses(SyncJob syncJob)
         {
-            var url = $"/v1.0/schools/{_woneId}/classes?per_page=100";
+            var url = $"/v1.0/schools/{_wondeId}/classes?per_page=100";
             var pagedresult = new WondeData.Classes
             {
                 Data = new List<WondeData.ClassObject>(),
@@ -697,12 +692,11 @@ namespace torveDex.Services
                         _logging.Log(Level.Error, $"Response Code:           {response.StatusCode}", syncJob.LogFile);
                         _logging.Log(Level.Error, $"Response Message:        {response.ReasonPhrase}", syncJob.LogFile);
 
-                        var tmpError = new WondeError();
-                        tmpError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
-                        if ((tmpError.Error is not null) || (tmpError.Error_Description is not null))
+                        var wondeError = JsonSerializer.Deserialize<WondeError>(await response.Content.ReadAsStringAsync());
+                        if ((wondeError.Error is not null) || (wondeError.Error_Description is not null))
                         {
-                            _logging.Log(Level.Error, $"Wonde Error:             {tmpError.Error}", syncJob.LogFile);
-                            _logging.Log(Level.Error, $"Wonde Error Description: {tmpError.Error_Description}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error:             {wondeError.Error}", syncJob.LogFile);
+                            _logging.Log(Level.Error, $"Wonde Error Description: {wondeError.Error_Description}", syncJob.LogFile);
                         }
                         return null;
                     }
@@ -748,17 +742,17 @@ namespace torveDex.Services
             {
                 if (!string.IsNullOrEmpty(_settings.CurrentValue.Service.Wonde.SchoolCode))
                 {
-                    _woneId = _settings.CurrentValue.Service.Wonde.SchoolCode ?? string.Empty;
+                    _wondeId = _settings.CurrentValue.Service.Wonde.SchoolCode ?? string.Empty;
                 }
             }
             else
             {
-                _woneId = _licence.ApiSchoolCode;
+                _wondeId = _licence.ApiSchoolCode;
             }
 
             // Without a school id every request path would end in "/schools/", so the sync stops
             // here. The job has not been added to the monitor yet, so there is nothing to remove.
-            if (string.IsNullOrEmpty(_woneId))
+            if (string.IsNullOrEmpty(_wondeId))
             {
                 _logging.Log(Level.Error, $"Could not retrieve Wonde School ID, please check your licence. Cannot run sync.");
                 _logging.Log(Level.Error, $"Could not retrieve Wonde School ID, please check your licence. Cannot run sync.", syncJob.LogFile);
@@ -1248,90 +1242,90 @@ namespace torveDex.Services
                 foreach (var stf in staff.Data)
                 {
                     _logging.Log(Level.Debug, $"Staff Member:", syncJob.LogFile);
-                    var newStaf = new User();
-                    newStaf.UserType = SyncData.UserType.Staff;
+                    var newStaff = new User();
+                    newStaff.UserType = SyncData.UserType.Staff;
                     if (stf.Id is not null)
                     {
-                        newStaf.SMSId = stf.Id;
+                        newStaff.SMSId = stf.Id;
                     }
-                    _logging.Log(Level.Debug, $"  -SMS ID:             {newStaf.SMSId}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -SMS ID:             {newStaff.SMSId}", syncJob.LogFile);
 
                     if (stf.Forename is not null)
                     {
-                        newStaf.FirstName = stf.Forename;
+                        newStaff.FirstName = stf.Forename;
                     }
-                    _logging.Log(Level.Debug, $"  -First Name:         {newStaf.FirstName}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -First Name:         {newStaff.FirstName}", syncJob.LogFile);
 
                     if (stf.Surname is not null)
                     {
-                        newStaf.LastName = stf.Surname;
+                        newStaff.LastName = stf.Surname;
                     }
-                    _logging.Log(Level.Debug, $"  -Last Name:          {newStaf.LastName}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Last Name:          {newStaff.LastName}", syncJob.LogFile);
 
                     if (stf.MiddleNames is not null)
                     {
-                        newStaf.MiddleName = stf.MiddleNames;
+                        newStaff.MiddleName = stf.MiddleNames;
                     }
-                    _logging.Log(Level.Debug, $"  -Middle Name:        {newStaf.MiddleName}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Middle Name:        {newStaff.MiddleName}", syncJob.LogFile);
 
                     if (stf.ContactDetails?.Data?.Emails?.Email is not null)
                     {
-                        newStaf.Email = stf.ContactDetails.Data.Emails.Email;
+                        newStaff.Email = stf.ContactDetails.Data.Emails.Email;
                     }
-                    _logging.Log(Level.Debug, $"  -Email:              {newStaf.Email}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Email:              {newStaff.Email}", syncJob.LogFile);
 
                     if (stf.ContactDetails?.Data?.Phones?.Mobile is not null)
                     {
-                        newStaf.MobileNumber = stf.ContactDetails.Data.Phones.Mobile;
+                        newStaff.MobileNumber = stf.ContactDetails.Data.Phones.Mobile;
                     }
-                    _logging.Log(Level.Debug, $"  -Mobile Number:      {newStaf.MobileNumber}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Mobile Number:      {newStaff.MobileNumber}", syncJob.LogFile);
 
                     if (stf.EmploymentDetails?.Data?.EmploymentStartDate?.Date is not null)
                     {
-                        newStaf.StartDate = stf.EmploymentDetails.Data.EmploymentStartDate.Date;
+                        newStaff.StartDate = stf.EmploymentDetails.Data.EmploymentStartDate.Date;
                     }
-                    _logging.Log(Level.Debug, $"  -Start Date:         {newStaf.StartDate?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Start Date:         {newStaff.StartDate?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
 
                     if (stf.EmploymentDetails?.Data?.EmploymentEndDate?.Date is not null)
                     {
-                        newStaf.LeavingDate = stf.EmploymentDetails.Data.EmploymentEndDate.Date;
-                        if (DateTime.Now > newStaf.LeavingDate)
+                        newStaff.LeavingDate = stf.EmploymentDetails.Data.EmploymentEndDate.Date;
+                        if (DateTime.Now > newStaff.LeavingDate)
                         {
-                            newStaf.IsLeaver = true;
+                            newStaff.IsLeaver = true;
                         }
                     }
-                    _logging.Log(Level.Debug, $"  -Leaving Date:       {newStaf.LeavingDate?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
-                    _logging.Log(Level.Debug, $"  -Is Leaver:          {newStaf.IsLeaver}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Leaving Date:       {newStaff.LeavingDate?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Is Leaver:          {newStaff.IsLeaver}", syncJob.LogFile);
 
                     if (stf.MisId is not null)
                     {
-                        newStaf.StaffCode = stf.MisId;
+                        newStaff.StaffCode = stf.MisId;
                     }
-                    _logging.Log(Level.Debug, $"  -Staff Code:         {newStaf.StaffCode}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Staff Code:         {newStaff.StaffCode}", syncJob.LogFile);
 
                     if (stf.LegalForename is not null)
                     {
-                        newStaf.LegalFirstName = stf.LegalForename;
+                        newStaff.LegalFirstName = stf.LegalForename;
                     }
-                    _logging.Log(Level.Debug, $"  -Legal First Name:   {newStaf.LegalFirstName}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Legal First Name:   {newStaff.LegalFirstName}", syncJob.LogFile);
 
                     if (stf.LegalSurname is not null)
                     {
-                        newStaf.LegalLastName = stf.LegalSurname;
+                        newStaff.LegalLastName = stf.LegalSurname;
                     }
-                    _logging.Log(Level.Debug, $"  -Legal Last Name:    {newStaf.LegalLastName}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Legal Last Name:    {newStaff.LegalLastName}", syncJob.LogFile);
 
                     if (stf.MiddleNames is not null)
                     {
-                        newStaf.LegalMiddleName = stf.MiddleNames;
+                        newStaff.LegalMiddleName = stf.MiddleNames;
                     }
-                    _logging.Log(Level.Debug, $"  -Legal Middle Name:  {newStaf.LegalMiddleName}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -Legal Middle Name:  {newStaff.LegalMiddleName}", syncJob.LogFile);
 
                     if (stf.DateOfBirth?.Date is not null)
                     {
-                        newStaf.DateOfBirth = stf.DateOfBirth.Date;
+                        newStaff.DateOfBirth = stf.DateOfBirth.Date;
                     }
-                    _logging.Log(Level.Debug, $"  -DOB:                {newStaf.DateOfBirth?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
+                    _logging.Log(Level.Debug, $"  -DOB:                {newStaff.DateOfBirth?.ToString("dd/MM/yyyy")}", syncJob.LogFile);
 
                     // Staff usernames follow the staff setting, in the same three modes as students: Active Directory
                     // username first, the local part of the email, or a format. In Formatted mode
@@ -1340,23 +1334,23 @@ namespace torveDex.Services
                     {
                         if (stf.Identifiers?.Data?.ActiveDirectoryUsername is not null)
                         {
-                            newStaf.Username = stf.Identifiers?.Data?.ActiveDirectoryUsername;
+                            newStaff.Username = stf.Identifiers?.Data?.ActiveDirectoryUsername;
                         }
                         else if (stf.Identifiers?.Data?.Username is not null)
                         {
-                            newStaf.Username = stf.Identifiers?.Data?.Username;
+                            newStaff.Username = stf.Identifiers?.Data?.Username;
                         }
-                        _logging.Log(Level.Debug, $"  -Username:           {newStaf.Username}", syncJob.LogFile);
+                        _logging.Log(Level.Debug, $"  -Username:           {newStaff.Username}", syncJob.LogFile);
                     }
                     else if (_settings.CurrentValue.Staff.UsernameHandler == Settings.UserObject.UsernameHandling.EmailDerived)
                     {
-                        if (!string.IsNullOrEmpty(newStaf.Email))
+                        if (!string.IsNullOrEmpty(newStaff.Email))
                         {
-                            if (newStaf.Email.Contains('@'))
+                            if (newStaff.Email.Contains('@'))
                             {
-                                var at = newStaf.Email.IndexOf('@');
-                                newStaf.Username = newStaf.Email.Substring(0, at).ToLower();
-                                _logging.Log(Level.Debug, $"  -Username:           {newStaf.Username}", syncJob.LogFile);
+                                var at = newStaff.Email.IndexOf('@');
+                                newStaff.Username = newStaff.Email.Substring(0, at).ToLower();
+                                _logging.Log(Level.Debug, $"  -Username:           {newStaff.Username}", syncJob.LogFile);
                             }
                             else
                             {
@@ -1372,11 +1366,11 @@ namespace torveDex.Services
                     {
                         if (!string.IsNullOrEmpty(_settings.CurrentValue.Staff.UsernameFormat))
                         {
-                            var us = _utilities.FormatString(newStaf, _settings.CurrentValue.Staff.UsernameFormat, syncJob);
+                            var us = _utilities.FormatString(newStaff, _settings.CurrentValue.Staff.UsernameFormat, syncJob);
                             if (!string.IsNullOrEmpty(us))
                             {
-                                newStaf.Username = us.ToLower();
-                                _logging.Log(Level.Debug, $"  -Username:           {newStaf.Username}", syncJob.LogFile);
+                                newStaff.Username = us.ToLower();
+                                _logging.Log(Level.Debug, $"  -Username:           {newStaff.Username}", syncJob.LogFile);
                             }
                             else
                             {
@@ -1397,14 +1391,14 @@ namespace torveDex.Services
                         if (houseGroup is not null)
                         {
                             _logging.Log(Level.Debug, $"  -House:              {houseGroup.Name}", syncJob.LogFile);
-                            newStaf.House = houseGroup.Name;
+                            newStaff.House = houseGroup.Name;
                         }
 
                         _logging.Log(Level.Debug, $"  -Groups:             {stf.Groups.Data.Count}", syncJob.LogFile);
                         foreach (var group in stf.Groups.Data)
                         {
                             _logging.Log(Level.Debug, $"    -({group.Id}) [{group.Type}] {group.Name}", syncJob.LogFile);
-                            newStaf.Groups.Add(group.Id);
+                            newStaff.Groups.Add(group.Id);
                         }
                     }
 
@@ -1415,10 +1409,10 @@ namespace torveDex.Services
                         {
                             _logging.Log(Level.Debug, $"    -({cls.Id}) {cls.Name}", syncJob.LogFile);
                             var clsid = $"cls{cls.Id}";
-                            newStaf.Groups.Add(clsid);
+                            newStaff.Groups.Add(clsid);
                         }
                     }
-                    data.Staff.Add(newStaf);
+                    data.Staff.Add(newStaff);
                 }
             }
             else
@@ -1549,11 +1543,11 @@ namespace torveDex.Services
             // 7/8: Maths" becomes "Year 78 Maths". Inside a .NET character class, "[:;" is read as
             // literal characters, not a POSIX class.
             Regex rgx = new Regex("[\"[:;.|=+*?<>/\\\\,]");
-            string groupnameCohereced = rgx.Replace(groupname.Trim(), String.Empty);
+            string cleanGroupName = rgx.Replace(groupname.Trim(), String.Empty);
             // Runs of three spaces are collapsed first, then pairs. Four spaces end up as one.
             // Five spaces end up as two, because each Replace makes only a single pass.
-            groupnameCohereced = groupnameCohereced.Replace("   ", " ");
-            groupnameCohereced = groupnameCohereced.Replace("  ", " ");
+            cleanGroupName = cleanGroupName.Replace("   ", " ");
+            cleanGroupName = cleanGroupName.Replace("  ", " ");
 
             // Check group exceptions
             if ((groupsettings.ProcessStaff) || (groupsettings.ProcessStudents))
@@ -1616,11 +1610,11 @@ namespace torveDex.Services
                     }
                 }
             }
-            newgroup.Name = groupnameCohereced;
+            newgroup.Name = cleanGroupName;
             // The formatting steps run in this order: substitute the name, uppercase, spaces to
             // hyphens, strip whitespace, then cut to 63 characters. With hyphenation on, the
             // whitespace strip only removes tabs and other non-space whitespace.
-            newgroup.FormattedName = groupsettings.Name.Replace("{groupname}", groupnameCohereced);
+            newgroup.FormattedName = groupsettings.Name.Replace("{groupname}", cleanGroupName);
             if (groupsettings.CapitaliseName)
             {
                 newgroup.FormattedName = newgroup.FormattedName.ToUpper();
@@ -1643,7 +1637,7 @@ namespace torveDex.Services
             // If the settings have no description, Description stays null. The "?." chains keep it
             // null and do not throw.
             newgroup.Description = groupsettings.Description?
-                .Replace("{groupname}", groupnameCohereced)
+                .Replace("{groupname}", cleanGroupName)
                 .Replace("{groupname-formatted}", newgroup.FormattedName);
 
             if (group is not null)
@@ -1661,7 +1655,7 @@ namespace torveDex.Services
             // always lowercased and has all whitespace removed, whatever the name settings say.
             // "Year 7 Group" becomes "year7group".
             var em = groupsettings.Email
-                .Replace("{groupname}", groupnameCohereced)
+                .Replace("{groupname}", cleanGroupName)
                 .Replace("{groupname-formatted}", newgroup.FormattedName);
             em = em.ToLower();
             // KAMAR wont allow whitespace in group mail addresses so we will always strip it
